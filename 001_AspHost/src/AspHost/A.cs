@@ -263,6 +263,13 @@ namespace AspHost
                     }
                 }
 
+                // A size line cut short by the end of a read waits for more bytes.
+                if (firNormIdx < 1 && count < 7 && buffer[offset] != (byte)'\r')
+                {
+                    ret.Info = DecodState.WaitNext;
+                    return ret;
+                }
+
                 if (firNormIdx < 1)
                 {
                     ret.Info = DecodState.Err;

@@ -35,6 +35,8 @@ namespace AspHost
         public AspHostAgent()
         {
             AppDomain.CurrentDomain.DomainUnload += AppDomainUnloading;
+            AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
+            AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
             TaskScheduler.UnobservedTaskException += OnTaskScheduleException;
             Context = new PathMapCache();
             HostFlags = GetHashCode();
@@ -65,6 +67,7 @@ namespace AspHost
             {
                 ResponseEncoding = Encoding.UTF8;
             }
+            WarmUpRuntime();
         }
 
         /// <summary>
@@ -151,11 +154,11 @@ namespace AspHost
             // connection is still ended, so the native side can release it.
             if (delayUnloadTask == null || unloadStatus || delayUnloadTask.QueuedCount() > 3000)
             {
-                int socket = NativeConnection.GetSocket((byte*)fd);
+                int socket = SharedMemoryBlock.ReadRecordCounter((byte*)fd);
                 // Descriptors 0 to 2 are the standard streams, and they are never written to.
                 if (socket > 2)
                     SendServerBusy(socket);
-                int hc = NativeConnection.GetRequestId((byte*)fd);
+                int hc = SharedMemoryBlock.ReadRecordId((byte*)fd);
                 End(hc, false);
                 return;
             }
@@ -229,7 +232,7 @@ namespace AspHost
         {
             RequestState arg = (RequestState)o;
             var fd = arg.Buffer;
-            var hc = NativeConnection.GetRequestId(fd);
+            var hc = SharedMemoryBlock.ReadRecordId(fd);
             // A request id of 0 means the native connection is already gone, so nothing is sent or
             // ended.
             if (hc == 0)
@@ -243,7 +246,7 @@ namespace AspHost
             // instead of being run, because the client has likely given up by then.
             if (CurrentTicks() - arg.StartTicks > 12 * 1000 || unloadStatus)
             {
-                var socket = NativeConnection.GetSocket(fd);
+                var socket = SharedMemoryBlock.ReadRecordCounter(fd);
                 if (socket > 2)
                     SendServerBusy(socket);
                 End(hc, false);
@@ -265,7 +268,7 @@ namespace AspHost
                 }
                 catch (Exception ex)
                 {
-                    SendErrorBytes(NativeConnection.GetSocket(fd), ex);
+                    SendErrorBytes(SharedMemoryBlock.ReadRecordCounter(fd), ex);
                     End(hc, false);
                     return;
                 }
@@ -291,7 +294,7 @@ namespace AspHost
         /// <param name="fd">socket指针</param>
         private unsafe void ProcessReqInit(byte* fd)
         {
-            int hc = NativeConnection.GetRequestId(fd);
+            int hc = SharedMemoryBlock.ReadRecordId(fd);
             if (hc == 0)
             {
                 return;
@@ -300,7 +303,7 @@ namespace AspHost
             // the queue.
             if (unloadStatus)
             {
-                SendServerBusy(NativeConnection.GetSocket(fd));
+                SendServerBusy(SharedMemoryBlock.ReadRecordCounter(fd));
                 End(hc, false);
                 return;
             }

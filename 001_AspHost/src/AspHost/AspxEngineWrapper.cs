@@ -73,7 +73,7 @@ namespace AspHost {
 		public IntPtr GetAspProcessFunction() {
 			// Each call replaces the stored delegate, so only the pointer from the latest call is
 			// kept alive by this object.
-			processCallback = new Action<long>(host.DispatchNativeRequest);
+			processCallback = new Action<long>(fd => host.DispatchNativeRequest(fd));
 			return Marshal.GetFunctionPointerForDelegate(processCallback);
 		}
 
@@ -89,14 +89,14 @@ namespace AspHost {
 		}
 
 		public AppDomain Domain {
-			get { return host.GetAppDomain(); }
+			get { return host.GetAppDomain; }
 		}
 
         /// <summary>
         /// 获取宿主HashKey
         /// </summary>
         public int HostKey {
-			get { return host.HostFlags(); }
+			get { return host.HostFlags; }
 		}
 	}
 }

@@ -94,7 +94,7 @@ namespace AspHost
         readonly unsafe byte* mHeaderPtr;
 
 
-        readonly p mOsWorker = null;
+        readonly AsyncWriter mOsWorker = null;
         readonly AspRequestEntityReader mPreloadedReader = null;
 
 
@@ -123,16 +123,16 @@ namespace AspHost
         {
             // The value read here is used as a timestamp. BuildHeaderBytes subtracts it from a
             // later reading of the same call to get the elapsed time.
-            this.mLastActionTime = core.ContentLength();
+            this.mLastActionTime = core.ContentLength;
             this.mHeaderPtr = header;
-            this.unknowAppPath = core.Path();
-            this.unknowQuery = core.Method();
+            this.unknowAppPath = core.Path;
+            this.unknowQuery = core.Method;
 
             this.core = core;
 
             uint local_ip = 0, remote_ip = 0;
             int os = 0;
-            F.A(header, ref os, ref mOsHandle,
+            SharedMemoryBlock.ReadRecord(header, ref os, ref mOsHandle,
                 ref mOsHandle2, ref local_ip, ref remote_ip,
                 ref lp, ref dPort, ref mKeepAliveCount, ref mReqKeepAlive);
 
@@ -153,7 +153,7 @@ namespace AspHost
                 path = HttpUtility.UrlDecode(path, Encoding.UTF8);
             
 
-            this.mPathCache = core.Context();
+            this.mPathCache = core.Context;
 
 
 
@@ -161,7 +161,7 @@ namespace AspHost
             // failure without unwrapping it.
             try
             {
-                w.A(core, this.Vy, path, out this.mMediaFilePath, out this.pi);
+                GetPathsFromUri(core, this.Vy, path, out this.mMediaFilePath, out this.pi);
             }
             catch (Exception ex)
             {
@@ -169,8 +169,8 @@ namespace AspHost
             }
 
 
-            this.mOsWorker = new p(os, mOsHandle, new IntPtr(mOsHandle2), this.OnWorkerEnd);
-            this.strCharSetText = "; charset=" + core.ResponseEncoding().WebName;
+            this.mOsWorker = new AsyncWriter(os, mOsHandle, new IntPtr(mOsHandle2), this.OnWorkerEnd);
+            this.strCharSetText = "; charset=" + core.ResponseEncoding.WebName;
 
             // A missing, unparsable or negative Content-Length is treated as 0, and then no body
             // reader is created. For example "abc" or "-5" both result in no reader.
@@ -188,8 +188,8 @@ namespace AspHost
                 // The body bytes already present in the native buffer are copied out before F.G is
                 // called on the header. The reader starts from those bytes and reads the rest, up
                 // to content_length, from the socket or pipeline handle.
-                byte[] data = F.f(header);
-                F.G(header);
+                byte[] data = SharedMemoryBlock.ReadUnconsumed(header);
+                SharedMemoryBlock.ClearHeader(header);
                 this.mPreloadedReader = new AspRequestEntityReader(
                         mOsHandle, mOsHandle2,
                         data, content_length);
@@ -450,7 +450,7 @@ namespace AspHost
         /// </summary>
         private unsafe void ParseRequestLine(byte* header, ref string verb, ref string path, ref string query, ref string version)
         {
-            byte[] line = F.A(header);
+            byte[] line = SharedMemoryBlock.ReadLengthPrefixed(header);
             if (line == null)
                 throw new Exception("first line is null.");
 
@@ -482,7 +482,7 @@ namespace AspHost
             if (!string.IsNullOrEmpty(query))
                 query = query.Trim();
 
-            mNameValueCollection = F.A(header, this.HeaderEncoding());
+            mNameValueCollection = SharedMemoryBlock.ReadPairs(header, this.HeaderEncoding());
 
             // json posted to pages is handed over as plain text.
             if (verb == "POST")
@@ -498,6 +498,36 @@ namespace AspHost
                         ct = ct.Replace("application/json", "text/plain");
                         mNameValueCollection["Content-Type"] = ct;
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Splits the URI path into the file path and the path info: the file path is the
+        /// shortest leading part that names an existing file under the site, and the path info
+        /// is the rest. When no leading part is a file, or an httpHandler takes the whole path,
+        /// the file path is the whole path. "/Default.aspx/extra" gives "/Default.aspx" and
+        /// "/extra".
+        /// </summary>
+        internal static void GetPathsFromUri(IHostResponse core, string verb, string path, out string filePath, out string pathInfo)
+        {
+            filePath = path;
+            pathInfo = "";
+            if (string.IsNullOrEmpty(path) || core.ContainsHeader(verb, path))
+                return;
+
+            string appPath = core.Path;
+            for (int i = path.IndexOf('/', 1); i > 0; i = path.IndexOf('/', i + 1))
+            {
+                string part = path.Substring(0, i);
+                if (!part.StartsWith(appPath, StringComparison.Ordinal))
+                    continue;
+                string physical = Path.Combine(core.Method, part.Substring(appPath.Length).TrimStart('/'));
+                if (File.Exists(physical))
+                {
+                    filePath = part;
+                    pathInfo = path.Substring(i);
+                    return;
                 }
             }
         }
@@ -700,15 +730,15 @@ namespace AspHost
 
             if (!mSentHeaders)
             {
-                if (IsOkReadWrite && !this.mOsWorker.a())
+                if (IsOkReadWrite && !this.mOsWorker.Stopped)
                 {
                     try { SendHeaders(); } catch { mReqKeepAlive = false; }
                 }
                 core.Redirect("DEBUG: ASP-REQUEST-WORKER-003. ip=" + addr);
             }
             IsOkReadWrite = false;
-            if (this.mOsWorker.a()) mReqKeepAlive = false;
-            this.mOsWorker.A(mReqKeepAlive);
+            if (this.mOsWorker.Stopped) mReqKeepAlive = false;
+            this.mOsWorker.Close(mReqKeepAlive);
         }
 
         /// <summary>
@@ -732,9 +762,9 @@ namespace AspHost
             }
         }
 
-        private void OnWorkerEnd(p e)
+        private void OnWorkerEnd(AsyncWriter e)
         {
-            core.End(e.b(), e.B());
+            core.End(e.LastResult, e.IsFinished);
         }
 
         /// <summary>
@@ -861,7 +891,7 @@ namespace AspHost
 
         public override bool IsClientConnected()
         {
-            var b = IsOkReadWrite && !this.mOsWorker.a();
+            var b = IsOkReadWrite && !this.mOsWorker.Stopped;
             if (b && this.mPreloadedReader != null)
                 b = !this.mPreloadedReader.IsFaulted();
             return b;
@@ -883,7 +913,7 @@ namespace AspHost
             try
             {
                 int readedSize = this.mPreloadedReader.Read(buffer, 0, size);
-                this.mLastActionTime = core.ContentLength();
+                this.mLastActionTime = core.ContentLength;
                 return readedSize;
             }
             catch (Exception)
@@ -1094,9 +1124,9 @@ namespace AspHost
         /// </summary>
         public override void SendResponseFromMemory(IntPtr data, int length)
         {
-            if (data == IntPtr.Zero || length < 1 || mOsWorker.a())
+            if (data == IntPtr.Zero || length < 1 || mOsWorker.Stopped)
             {
-                if (mOsWorker.a()) IsOkReadWrite = false;
+                if (mOsWorker.Stopped) IsOkReadWrite = false;
                 core.Redirect("DEBUG: ASP-REQUEST-WORKER-010. ERROR. data null:" + (data == IntPtr.Zero).ToString() + ", length:" + length);
 
                 throw new Exception();
@@ -1108,7 +1138,7 @@ namespace AspHost
             {
                 mSentHeaders = true;
                 byte[] bHeader = BuildHeaderBytes();
-                mOsWorker.A(bHeader, 0, bHeader.Length, bData, 0, length);
+                mOsWorker.Write(bHeader, 0, bHeader.Length, bData, 0, length);
                 if (this.mMayCache && this.mExpireSeconds > 0)
                 {
                     CacheResponseBody(bHeader, bHeader.Length);
@@ -1117,7 +1147,7 @@ namespace AspHost
             }
             else
             {
-                mOsWorker.A(bData, 0, length);
+                mOsWorker.Write(bData, 0, length);
 
                 if (this.mMayCache && this.mExpireSeconds > 0)
                 {
@@ -1150,7 +1180,7 @@ namespace AspHost
             if (mSentHeaders) return;
             this.mSentHeaders = true;
             byte[] headBytes = BuildHeaderBytes();
-            mOsWorker.A(headBytes, 0, headBytes.Length);
+            mOsWorker.Write(headBytes, 0, headBytes.Length);
             CacheResponseBody(headBytes, headBytes.Length);
         }
         #endregion
@@ -1180,7 +1210,7 @@ namespace AspHost
         private byte[] BuildHeaderBytes()
         {
             if (ElapsedTime() == 0)
-                SetElapsedTime(core.ContentLength() - mLastActionTime);
+                SetElapsedTime(core.ContentLength - mLastActionTime);
 
             StringBuilder statusLine = new StringBuilder();
             statusLine.Append(Sk);

@@ -11,7 +11,7 @@ namespace AspHost
     /// </summary>
     internal sealed class AsyncOperation : IAsyncResult
     {
-        internal IList<m> Segments;
+        internal IList<BufferSegment> Segments;
         private bool finished;
 
         private bool cancelled;

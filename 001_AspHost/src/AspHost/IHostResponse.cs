@@ -9,7 +9,7 @@ namespace AspHost
         /// <summary>
         /// Write-only; the phrase can be set but not read back through this interface.
         /// </summary>
-        string ReasonPhrase { set; }
+        void ReasonPhrase(string value);
         string Path { get; }
         string Protocol { get; }
         /// <summary>

@@ -19,7 +19,7 @@ namespace App.IoPolling
         // EPOLLOUT | EPOLLRDHUP | EPOLLONESHOT | EPOLLET
         private const uint EpollOutOneShot = 0xC0002004u;
         private volatile int _eventArrayCount;
-        private long _lastCheckTimeoutTicks = PollingService.NowMs;
+        private long _lastCheckTimeoutTicks = PollingService.NowMs();
 
         [DllImport("libc", EntryPoint = "epoll_create", SetLastError = true)]
         private static extern int epoll_create(int size);
@@ -53,7 +53,7 @@ namespace App.IoPolling
         {
             const int epollsize = 128;
             EpollEventEntry[] revts = new EpollEventEntry[epollsize];
-            long checkTimeoutTicks = PollingService.NowMs;
+            long checkTimeoutTicks = PollingService.NowMs();
 
             while (_epollFd != 0)
             {
@@ -65,7 +65,7 @@ namespace App.IoPolling
                 // seconds.
                 if (nfd < 10)
                 {
-                    long tks = PollingService.NowMs;
+                    long tks = PollingService.NowMs();
                     if (tks - checkTimeoutTicks >= 800)
                     {
                         checkTimeoutTicks = tks;
@@ -129,7 +129,7 @@ namespace App.IoPolling
                     Callback = cb,
                     Fd = fd,
                     State = arg,
-                    DeadlineTicks = PollingService.NowMs + timeoutMs
+                    DeadlineTicks = PollingService.NowMs() + timeoutMs
                 };
             // Claims the slot atomically. A second registration on a busy fd fails instead of
             // overwriting the first.
@@ -197,7 +197,7 @@ namespace App.IoPolling
             int count = Interlocked.CompareExchange(ref _eventArrayCount, 0, -1);
             if (count < 1)
                 return;
-            long tks = PollingService.NowMs;
+            long tks = PollingService.NowMs();
             if (tks - _lastCheckTimeoutTicks < 2000)
                 return;
             _lastCheckTimeoutTicks = tks;

@@ -43,9 +43,9 @@ namespace App.IoPolling
             }
         }
 
-        public static long NowMs
+        public static long NowMs()
         {
-            get { return Platform.GetTicks(); }
+            return Platform.I();
         }
 
         /// <summary>

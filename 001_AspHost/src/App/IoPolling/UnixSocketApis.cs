@@ -1090,7 +1090,7 @@ namespace App.IoPolling
 			if (handle == IntPtr.Zero || buffer == null || count < 1)
 				return -1;
 
-			return AspHost.SocketIo.a(handle, buffer, offset, count);
+			return AspHost.SocketIo.WriteExactly(handle, buffer, offset, count);
 		}
 
 		public static unsafe int ReceiveBytes(int fd, byte[] buffer, int offset, int count, ref int errorCodeR)
@@ -1153,7 +1153,7 @@ namespace App.IoPolling
 			if (count < 1)
 				return -1;
 
-			return AspHost.SocketIo.A(handle, buffer, offset, count);
+			return AspHost.SocketIo.ReadExactly(handle, buffer, offset, count);
 		}
 
 		public static unsafe int SendBytesHandleChecked(IntPtr handle, byte[] buffer, int offset, int count)
@@ -1208,7 +1208,7 @@ namespace App.IoPolling
 			while (true)
 			{
 				attempts++;
-				rtnValue = AspHost.SocketIo.A(handle, buffer, count);
+				rtnValue = AspHost.SocketIo.SslPeek(handle, buffer, count);
 				if (rtnValue >= 0)
 					return rtnValue;
 

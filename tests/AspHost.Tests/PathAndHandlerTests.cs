@@ -1,0 +1,85 @@
+using System.IO;
+using System.Text;
+using AspHost;
+using Xunit;
+using zaltaDor;
+
+namespace AspHost.Tests
+{
+    public class PathAndHandlerTests
+    {
+        // The host as AspxWorkerRequest sees it: a site folder, a virtual path and a handler test.
+        private sealed class Site : IHostResponse
+        {
+            public string Root;
+            public string VirtualPath = "/";
+            public string HandlerPath;
+            public string Method { get { return Root; } }
+            public void ReasonPhrase(string value) { }
+            public string Path { get { return VirtualPath; } }
+            public string Protocol { get { return "test"; } }
+            public void Write(int index, byte[] buffer, int count) { }
+            public void Redirect(string url) { }
+            public bool ContainsHeader(string name, string value) { return value == HandlerPath; }
+            public void End(int status, bool flag = false) { }
+            public Encoding ResponseEncoding { get { return Encoding.UTF8; } }
+            public PathMapCache Context { get { return null; } }
+            public void Attach(IAspxRequestBroker broker) { }
+            public long ContentLength { get { return 0; } }
+        }
+
+        private static Site MakeSite(string virtualPath)
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "paths-" + System.Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(root + "dir");
+            File.WriteAllText(root + "Default.aspx", "");
+            File.WriteAllText(root + "dir/page.aspx", "");
+            return new Site { Root = root, VirtualPath = virtualPath };
+        }
+
+        [Theory]
+        [InlineData("/", "/Default.aspx/extra", "/Default.aspx", "/extra")]
+        [InlineData("/", "/dir/page.aspx/a/b", "/dir/page.aspx", "/a/b")]
+        [InlineData("/", "/dir/missing.aspx/a", "/dir/missing.aspx/a", "")]
+        [InlineData("/", "/Default.aspx", "/Default.aspx", "")]
+        [InlineData("/app", "/app/Default.aspx/x", "/app/Default.aspx", "/x")]
+        [InlineData("/app", "/other/Default.aspx/x", "/other/Default.aspx/x", "")]
+        public void SplitsFilePathFromPathInfo(string virtualPath, string path, string filePath, string pathInfo)
+        {
+            string file, info;
+            AspxWorkerRequest.GetPathsFromUri(MakeSite(virtualPath), "GET", path, out file, out info);
+            Assert.Equal(filePath, file);
+            Assert.Equal(pathInfo, info);
+        }
+
+        [Fact]
+        public void AHandlerPathIsNotSplit()
+        {
+            Site site = MakeSite("/");
+            site.HandlerPath = "/Default.aspx/extra";
+            string file, info;
+            AspxWorkerRequest.GetPathsFromUri(site, "GET", "/Default.aspx/extra", out file, out info);
+            Assert.Equal("/Default.aspx/extra", file);
+            Assert.Equal("", info);
+        }
+
+        [Theory]
+        [InlineData("*.ashx", "/app/x.ashx", true)]
+        [InlineData("x*.ashx", "x1.ashx", true)]
+        [InlineData("x?.ashx", "x12.ashx", false)]
+        [InlineData("X?.ASHX", "x1.ashx", true)]
+        [InlineData("page.ashx", "/app/page.ashx", true)]
+        [InlineData("page.ashx", "/app/", false)]
+        [InlineData("*", "/anything", true)]
+        public void MatchesHandlerPatterns(string pattern, string path, bool matches)
+        {
+            Assert.Equal(matches, new WildcardMatcher(pattern, true).IsMatch(path));
+        }
+
+        [Fact]
+        public void RefusesAPatternWithASeparator()
+        {
+            Assert.Throws<System.ArgumentException>(() => new WildcardMatcher("a/b.ashx"));
+        }
+    }
+}
