@@ -225,6 +225,7 @@ namespace WebServer
         public void Close(int reqId, bool isKeepAlive)
         {
             Request request;
+            Print("Close: request " + reqId + ", keep-alive " + isKeepAlive);
             if (!requests.TryRemove(reqId, out request))
                 return;
             Marshal.FreeHGlobal(request.Block);

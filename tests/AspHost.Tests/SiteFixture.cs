@@ -68,4 +68,18 @@ namespace AspHost.Tests
         {
         }
     }
+
+    public class OwinSiteFixture : SiteFixture
+    {
+        public OwinSiteFixture() : base("/", "OwinApp.Startup,OwinApp.dll")
+        {
+        }
+    }
+
+    public class MissingOwinSiteFixture : SiteFixture
+    {
+        public MissingOwinSiteFixture() : base("/", "OwinApp.NoSuchClass,OwinApp.dll")
+        {
+        }
+    }
 }
