@@ -1,7 +1,8 @@
 // Stand-in for the web server that loads this back end into Mono. It does that server's part and
-// no more: it creates the broker, loads a site through Aspx.CreateAspxEngine, accepts HTTP
-// connections on 127.0.0.1, fills one request block per request and calls the engine's native
-// entry point, and serves the broker's calls back (Close, X_SendFile, AddCacheData, logs).
+// no more: it creates the one broker of the process, loads a site through Aspx.CreateAspxEngine,
+// accepts HTTP connections on 127.0.0.1, fills one request block per request and calls the
+// engine's native entry point, and serves the broker's calls back (Close, X_SendFile,
+// AddCacheData, logs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ using zenneLio;
 
 namespace WebServer
 {
-    public sealed class Server : IAspxHelper
+    public sealed class Server
     {
         private const int BlockSize = 2048 + 16384;
         private const int KeepAliveRequests = 100;
@@ -29,25 +30,35 @@ namespace WebServer
 
         private sealed class Request
         {
+            public Server Server;
             public Connection Connection;
             public IntPtr Block;
         }
 
-        private readonly ConcurrentDictionary<int, Request> requests = new ConcurrentDictionary<int, Request>();
-        private readonly AspxRequestBroker broker;
+        // One broker per process, as the loading server has: the internal calls it registers are
+        // the process's own. Request ids are counted across all the sites it serves.
+        private static readonly Helper helper = new Helper();
+        private static readonly AspxRequestBroker broker = new AspxRequestBroker(helper.OnHostUnloaded, helper.OnSysLog, helper);
+        private static readonly ConcurrentDictionary<int, Request> requests = new ConcurrentDictionary<int, Request>();
+        private static readonly List<Server> servers = new List<Server>();
+        private static int lastRequestId;
+
+        private readonly ManualResetEvent unloaded = new ManualResetEvent(false);
         private readonly TextWriter log;
         private Socket listener;
         private IntPtr process;
-        private int lastRequestId;
+        private int hostKey;
 
         public IAspxEngine Engine { get; private set; }
+        public IAspxRequestBroker Broker { get { return broker; } }
         public string SiteName { get; private set; }
         public int Port { get; private set; }
 
         public Server(TextWriter log)
         {
             this.log = log;
-            broker = new AspxRequestBroker(OnHostUnloaded, msg => Print("syslog: " + msg), this);
+            lock (servers)
+                servers.Add(this);
         }
 
         /// <summary>
@@ -62,16 +73,22 @@ namespace WebServer
             Print("HostKey: " + engine.HostKey);
             if (!string.IsNullOrEmpty(owin))
                 engine.OwinInit(owin);
+            unloaded.Reset();
+            hostKey = engine.HostKey;
             process = engine.GetAspProcessFunction();
             Engine = engine;
         }
 
+        /// <summary>
+        /// Unloads the site. Requests still go to the engine until its HostUnloaded call comes.
+        /// </summary>
         public void Unload()
         {
             IAspxEngine engine = Engine;
             if (engine == null)
                 return;
             engine.UnloadAspxHost();
+            unloaded.WaitOne(30000);
             Engine = null;
         }
 
@@ -166,9 +183,20 @@ namespace WebServer
             Marshal.Copy(data, 0, (IntPtr)(p + 642), lineEnd);
             Marshal.Copy(data, 0, (IntPtr)(p + 2048), used);
 
-            requests[requestId] = new Request { Connection = connection, Block = block };
+            requests[requestId] = new Request { Server = this, Connection = connection, Block = block };
+            Print("request " + requestId + ": " + Encoding.ASCII.GetString(data, 0, lineEnd));
             IntPtr entry = process;
-            ((delegate* unmanaged[Cdecl]<long, void>)entry)((long)block);
+            try
+            {
+                if (entry == IntPtr.Zero)
+                    throw new InvalidOperationException("no site is loaded");
+                ((delegate* unmanaged[Cdecl]<long, void>)entry)((long)block);
+            }
+            catch (Exception ex)
+            {
+                Print("request " + requestId + " not dispatched: " + ex.Message);
+                helper.Close(requestId, false);
+            }
         }
 
         private static int IndexOf(byte[] data, int count, string text)
@@ -220,67 +248,95 @@ namespace WebServer
         }
 
         /// <summary>
-        /// Frees the block, then reads the next request on the connection or closes it.
+        /// The server's IAspxHelper and the broker's two callbacks.
         /// </summary>
-        public void Close(int reqId, bool isKeepAlive)
+        private sealed class Helper : IAspxHelper
         {
-            Request request;
-            Print("Close: request " + reqId + ", keep-alive " + isKeepAlive);
-            if (!requests.TryRemove(reqId, out request))
-                return;
-            Marshal.FreeHGlobal(request.Block);
-            if (isKeepAlive)
-                ThreadPool.QueueUserWorkItem(_ => ReadRequest(request.Connection));
-            else
-                CloseSocket(request.Connection.Socket);
-        }
-
-        public void WriteSiteLog(int reqId, string log)
-        {
-            Print("WriteSiteLog: request " + reqId + ": " + log);
-        }
-
-        public void X_SendFile(int reqId, string path, int offset, int size, byte[] httpHandle, bool initKeep)
-        {
-            Request request;
-            if (!requests.TryGetValue(reqId, out request))
-                return;
-            bool keep = initKeep;
-            try
+            /// <summary>
+            /// Frees the block, then reads the next request on the connection or closes it.
+            /// </summary>
+            public void Close(int reqId, bool isKeepAlive)
             {
-                SendAll(request.Connection.Socket, httpHandle, 0, httpHandle.Length);
-                byte[] slice = new byte[size];
-                using (FileStream file = File.OpenRead(path))
+                Request request;
+                if (!requests.TryRemove(reqId, out request))
+                    return;
+                request.Server.Print("Close: request " + reqId + ", keep-alive " + isKeepAlive);
+                Marshal.FreeHGlobal(request.Block);
+                if (isKeepAlive)
+                    ThreadPool.QueueUserWorkItem(_ => request.Server.ReadRequest(request.Connection));
+                else
+                    CloseSocket(request.Connection.Socket);
+            }
+
+            public void WriteSiteLog(int reqId, string log)
+            {
+                Print(reqId, "WriteSiteLog: request " + reqId + ": " + log);
+            }
+
+            public void X_SendFile(int reqId, string path, int offset, int size, byte[] httpHandle, bool initKeep)
+            {
+                Request request;
+                if (!requests.TryGetValue(reqId, out request))
+                    return;
+                bool keep = initKeep;
+                try
                 {
-                    file.Position = offset;
-                    int read = 0, n;
-                    while (read < size && (n = file.Read(slice, read, size - read)) > 0)
-                        read += n;
-                    SendAll(request.Connection.Socket, slice, 0, read);
+                    SendAll(request.Connection.Socket, httpHandle, 0, httpHandle.Length);
+                    byte[] slice = new byte[size];
+                    using (FileStream file = File.OpenRead(path))
+                    {
+                        file.Position = offset;
+                        int read = 0, n;
+                        while (read < size && (n = file.Read(slice, read, size - read)) > 0)
+                            read += n;
+                        SendAll(request.Connection.Socket, slice, 0, read);
+                    }
                 }
+                catch (Exception)
+                {
+                    keep = false;
+                }
+                Close(reqId, keep);
             }
-            catch (Exception)
+
+            public void AddCacheData(int reqId, int cacheTime, byte[] sBytes)
             {
-                keep = false;
+                Print(reqId, "AddCacheData: request " + reqId + ", " + cacheTime + " s, " + sBytes.Length + " bytes");
             }
-            Close(reqId, keep);
-        }
 
-        public void AddCacheData(int reqId, int cacheTime, byte[] sBytes)
-        {
-            Print("AddCacheData: request " + reqId + ", " + cacheTime + " s, " + sBytes.Length + " bytes");
-        }
+            /// <summary>
+            /// The broker's HostUnloaded callback: the connections whose blocks come back are closed.
+            /// </summary>
+            public void OnHostUnloaded(string siteName, int hostKey, List<IntPtr> freeWorks)
+            {
+                Server server;
+                lock (servers)
+                    server = servers.Find(s => s.hostKey == hostKey);
+                server.Print("HostUnloaded: " + siteName + ", HostKey " + hostKey + ", " + (freeWorks == null ? 0 : freeWorks.Count) + " queued");
+                server.process = IntPtr.Zero;
+                if (freeWorks != null)
+                {
+                    foreach (IntPtr block in freeWorks)
+                        Close(Marshal.ReadInt32(block, 512), false);
+                }
+                server.unloaded.Set();
+            }
 
-        /// <summary>
-        /// The broker's HostUnloaded callback: the connections whose blocks come back are closed.
-        /// </summary>
-        private void OnHostUnloaded(string siteName, int hostKey, List<IntPtr> freeWorks)
-        {
-            Print("HostUnloaded: " + siteName + ", HostKey " + hostKey + ", " + (freeWorks == null ? 0 : freeWorks.Count) + " queued");
-            if (freeWorks == null)
-                return;
-            foreach (IntPtr block in freeWorks)
-                Close(Marshal.ReadInt32(block, 512), false);
+            /// <summary>
+            /// The process's syslog: every loaded site's output gets the line.
+            /// </summary>
+            public void OnSysLog(string msg)
+            {
+                lock (servers)
+                    servers.ForEach(s => s.Print("syslog: " + msg));
+            }
+
+            private static void Print(int reqId, string line)
+            {
+                Request request;
+                if (requests.TryGetValue(reqId, out request))
+                    request.Server.Print(line);
+            }
         }
     }
 }

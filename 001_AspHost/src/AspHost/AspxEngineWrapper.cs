@@ -73,7 +73,9 @@ namespace AspHost {
 		public IntPtr GetAspProcessFunction() {
 			// Each call replaces the stored delegate, so only the pointer from the latest call is
 			// kept alive by this object.
-			processCallback = new Action<long>(fd => host.DispatchNativeRequest(fd));
+			// The agent is called through its proxy, so the request runs in the site's domain.
+			AspHostAgent agent = host;
+			processCallback = new Action<long>(fd => agent.DispatchNativeRequest(fd));
 			return Marshal.GetFunctionPointerForDelegate(processCallback);
 		}
 
