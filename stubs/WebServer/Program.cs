@@ -1,5 +1,7 @@
 // Stand-in for the web server that loads this back end: its command line.
 using System;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace WebServer
 {
@@ -30,7 +32,12 @@ namespace WebServer
             }
             server.Listen(int.Parse(args[1]));
             Console.WriteLine("Listening on 127.0.0.1:" + server.Port);
-            Console.CancelKeyPress += (sender, e) => server.Unload();
+            new System.Threading.Thread(() =>
+            {
+                new UnixSignal(Signum.SIGINT).WaitOne();
+                server.Unload();
+                Environment.Exit(0);
+            }) { IsBackground = true }.Start();
             for (string line = Console.ReadLine(); line != null; line = Console.ReadLine())
             {
                 if (line == "unload")
