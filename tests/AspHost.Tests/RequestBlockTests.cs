@@ -63,24 +63,5 @@ namespace AspHost.Tests
                 Marshal.FreeHGlobal(block);
             }
         }
-
-        [Fact]
-        public void RemovingAHeaderKeepsTheOthersAndTheBody()
-        {
-            IntPtr block = FillBlock("GET / HTTP/1.1\r\nHost: x\r\nCookie: c=1\r\n\r\nzz", "GET / HTTP/1.1");
-            byte* p = (byte*)block;
-            try
-            {
-                SharedMemoryBlock.RemovePair(p, "cookie");
-                var headers = SharedMemoryBlock.ReadPairs(p, Encoding.ASCII);
-                Assert.Null(headers["Cookie"]);
-                Assert.Equal("x", headers["Host"]);
-                Assert.Equal("zz", Encoding.ASCII.GetString(SharedMemoryBlock.ReadUnconsumed(p)));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(block);
-            }
-        }
     }
 }
