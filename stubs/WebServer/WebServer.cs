@@ -89,7 +89,34 @@ namespace WebServer
                 return;
             engine.UnloadAspxHost();
             unloaded.WaitOne(30000);
+            // HostUnloaded comes while the domain is still going down: the runtime then frees it
+            // on its "Domain unloader" thread, and the process must not end before that is done.
+            bool seen = false;
+            for (int i = 0; i < 30000; i++)
+            {
+                bool running = UnloaderRunning();
+                if (seen && !running)
+                    break;
+                seen |= running;
+                Thread.Sleep(1);
+            }
             Engine = null;
+        }
+
+        private static bool UnloaderRunning()
+        {
+            foreach (string task in Directory.GetDirectories("/proc/self/task"))
+            {
+                try
+                {
+                    if (File.ReadAllText(task + "/comm").Trim() == "Domain unloader")
+                        return true;
+                }
+                catch (IOException)
+                {
+                }
+            }
+            return false;
         }
 
         /// <summary>
