@@ -23,7 +23,7 @@ namespace AspHost.Tests
             public bool ContainsHeader(string name, string value) { return value == HandlerPath; }
             public void End(int status, bool flag = false) { }
             public Encoding ResponseEncoding { get { return Encoding.UTF8; } }
-            public PathMapCache Context { get { return null; } }
+            public PathMapCache Context { get { return new PathMapCache(); } }
             public void Attach(IAspxRequestBroker broker) { }
             public long ContentLength { get { return 0; } }
         }
@@ -50,6 +50,23 @@ namespace AspHost.Tests
             AspxWorkerRequest.GetPathsFromUri(MakeSite(virtualPath), "GET", path, out file, out info);
             Assert.Equal(filePath, file);
             Assert.Equal(pathInfo, info);
+        }
+
+        [Fact]
+        public unsafe void MapsParentSegmentsAndKeepsThePathInsideTheSite()
+        {
+            Site site = MakeSite("/");
+            System.IntPtr block = RequestBlockTests.FillBlock("GET /dir/page.aspx HTTP/1.1\r\nHost: x\r\n\r\n", "GET /dir/page.aspx HTTP/1.1");
+            try
+            {
+                AspxWorkerRequest request = new AspxWorkerRequest(site, (byte*)block);
+                Assert.Equal(site.Root + "Default.aspx", request.MapPath("../Default.aspx"));
+                Assert.Throws<System.Web.HttpException>(() => request.MapPath("../../outside.txt"));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(block);
+            }
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace AspHost.Tests
     {
         // A block laid out as the server fills it: the raw request bytes in the data region, the
         // header lines after the request line, and two body bytes already received.
-        private static IntPtr FillBlock(string raw, string requestLine)
+        internal static IntPtr FillBlock(string raw, string requestLine)
         {
             IntPtr block = Marshal.AllocHGlobal(4096);
             byte* p = (byte*)block;

@@ -327,7 +327,7 @@ namespace AspHost
                 }
 
                 var secNormIdx = firNormIdx + 2 + chunkLen + offset;
-                if (buffer[secNormIdx] != (byte)'\r' && buffer[secNormIdx + 1] != '\n')
+                if (buffer[secNormIdx] != (byte)'\r' || buffer[secNormIdx + 1] != '\n')
                 {
                     SetErrored(true);
                     ret.Info = DecodState.Err;

@@ -194,7 +194,7 @@ namespace AspHost
                     rec = UnixSocketApis.ReceiveBytes(socketHandle, target, offset, size, ref error);
                 }
                 else
-                    rec = UnixSocketApis.SendBytesHandleChecked(new IntPtr(socketPointer), target, offset, size);
+                    rec = UnixSocketApis.ReceiveBytesHandle(new IntPtr(socketPointer), target, offset, size);
 
                 // A zero-byte result on the plain socket means the peer closed, so it counts as
                 // failure.

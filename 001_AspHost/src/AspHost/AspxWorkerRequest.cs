@@ -150,7 +150,7 @@ namespace AspHost
             // un-escape the path
 
             if (path.IndexOf('%') != -1)
-                path = HttpUtility.UrlDecode(path, Encoding.UTF8);
+                path = HttpUtility.UrlDecode(path.Replace("+", "%2B"), Encoding.UTF8);
             
 
             this.mPathCache = core.Context;
@@ -254,15 +254,22 @@ namespace AspHost
         /// </summary>
         public override void EndOfRequest()
         {
-            mEndOfSendCallback(this, mEndOfSendCallbackExtraData);
-            if (mOsWorker != null && !mSentHeaders)
+            if (mEndOfSendCallback != null)
+                mEndOfSendCallback(this, mEndOfSendCallbackExtraData);
+            try
             {
-                mReqKeepAlive = false;
+                if (mOsWorker != null && !mSentHeaders)
+                {
+                    mReqKeepAlive = false;
 
-                FlushResponse(true);
+                    FlushResponse(true);
+                }
             }
-            if (this.mPreloadedReader != null)
-                mPreloadedReader.Close();
+            finally
+            {
+                if (this.mPreloadedReader != null)
+                    mPreloadedReader.Close();
+            }
         }
 
         public override void SetEndOfSendNotification(EndOfSendNotification callback, object extraData)
@@ -429,10 +436,11 @@ namespace AspHost
 
             if (Path.DirectorySeparatorChar != '/')
                 virtualPath = virtualPath.Replace('/', Path.DirectorySeparatorChar);
-            virtualPath = Path.Combine(unknowQuery, virtualPath);
+            virtualPath = Path.GetFullPath(Path.Combine(unknowQuery, virtualPath));
 
-            // After Path.Combine the result must still start with the root. This rejects a rooted
-            // relative part, because Path.Combine discards the root for such a part.
+            // After Path.Combine and the folding of "..", the result must still start with the
+            // root. This rejects a rooted relative part, because Path.Combine discards the root
+            // for such a part, and a part that climbs out of the root.
             if (virtualPath.StartsWith(unknowQuery)
                 || virtualPath + Path.DirectorySeparatorChar == unknowQuery)
                 return virtualPath;
@@ -981,6 +989,7 @@ namespace AspHost
                 if (!int.TryParse(value, out this.mExpireSeconds))
                     this.mExpireSeconds = 0;
                 if (this.mExpireSeconds < 0) this.mExpireSeconds = 0;
+                if (this.mExpireSeconds > 7200) this.mExpireSeconds = 7200;
 
                 return;  // remove header.
             }
@@ -991,8 +1000,8 @@ namespace AspHost
                 // max-age=0, private, must-revalidate
                 // no-cache, max-age=0, must-revalidate, no-store
                 value = value.Trim();
-                // Cache-control is split on ';', so a comma-separated list such as "max-age=60,
-                // private" yields max_age "60, private". That value fails to parse and becomes 0.
+                // Cache-control is split on ';', and the max-age value ends at the first ',', so
+                // "max-age=60, private" yields max_age "60".
                 string[] arr_s = value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 string max_age = "";
                 if (arr_s != null && arr_s.Length > 0)
@@ -1003,7 +1012,7 @@ namespace AspHost
                         {
                             string[] arr_kv = s.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                             if (arr_kv == null || arr_kv.Length <= 1) break;
-                            max_age = arr_kv[1].Trim();
+                            max_age = arr_kv[1].Split(',')[0].Trim();
                             break;
                         }
                     }

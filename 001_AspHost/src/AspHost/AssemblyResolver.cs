@@ -24,14 +24,18 @@ namespace AspHost {
 		private static string[] probePaths;
 		/// <summary>
 		/// Probe paths come from this domain's private bin path only, so each hosted site resolves
-		/// against its own bin folder.
+		/// against its own bin folder. The path is a ';' list, each entry taken relative to the
+		/// application base.
 		/// </summary>
 		static AssemblyResolver() {
 			loadingLocks = new ConcurrentDictionary<string, object>(StringComparer.Ordinal);
 			loadedAssemblies = new ConcurrentDictionary<string, Assembly>(StringComparer.Ordinal);
 
             string binPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
-			probePaths = new string[] { binPath };
+			probePaths = (binPath ?? "").Split(';');
+			for (int i = 0; i < probePaths.Length; i++)
+				if (probePaths[i].Length > 0)
+					probePaths[i] = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, probePaths[i]);
 		}
 
 		/// <summary>  
@@ -122,8 +126,10 @@ namespace AspHost {
 					// A name already cached keeps its first assembly, so a resource never replaces
 					// one loaded earlier.
 					if (!string.IsNullOrEmpty(simpleName) && !loadedAssemblies.ContainsKey(simpleName)) {
-						Assembly assembly = LoadAssemblyFromStreams(targetAssembly.GetManifestResourceStream(name), null);
-						loadedAssemblies[simpleName] = assembly;
+						using (Stream stream = targetAssembly.GetManifestResourceStream(name)) {
+							Assembly assembly = LoadAssemblyFromStreams(stream, null);
+							loadedAssemblies[simpleName] = assembly;
+						}
 					}
 				}
 			}

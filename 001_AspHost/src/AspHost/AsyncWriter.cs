@@ -204,7 +204,9 @@ namespace AspHost {
 				bNeedExitJob = true;
 				return 0;
 			}
+			// The buffers stay pinned until writev returns.
 			UnixSocketApis.IoVector[ ] vectors = new UnixSocketApis.IoVector[ liq.Count ];
+			GCHandle[ ] pins = new GCHandle[ liq.Count ];
 			int nNeedSend = 0;
 			for ( int i = 0; i < liq.Count; i++ )
 			{
@@ -212,15 +214,23 @@ namespace AspHost {
 				int nLen = ( liq[ i ].Remaining > 0 ? liq[ i ].Remaining : 0 );
 				vectors[ i ].Length = ( UIntPtr ) ( ulong ) nLen;
 				nNeedSend += nLen;
-				fixed ( byte* pBuf = liq[ i ].Buffer )
-				{
-					vectors[ i ].Base = ( pBuf + liq[ i ].Offset );
-				}
+				pins[ i ] = GCHandle.Alloc( liq[ i ].Buffer, GCHandleType.Pinned );
+				vectors[ i ].Base = ( ( byte* ) pins[ i ].AddrOfPinnedObject( ) + liq[ i ].Offset );
 			}
 			int nSent;
-			fixed ( UnixSocketApis.IoVector* pVectors = vectors )
+			try
 			{
-				nSent = UnixSocketApis.WriteV( clientFd, ( void* ) pVectors, vectors.Length );
+				fixed ( UnixSocketApis.IoVector* pVectors = vectors )
+				{
+					nSent = UnixSocketApis.WriteV( clientFd, ( void* ) pVectors, vectors.Length );
+				}
+			}
+			finally
+			{
+				foreach ( GCHandle pin in pins )
+				{
+					pin.Free( );
+				}
 			}
 			if ( nSent == 0 )
 			{
@@ -310,52 +320,55 @@ namespace AspHost {
 		//--------------------------------------------------
 		private void SendQueued( IList<PendingWrite> liq )
 		{
-			if ( liq == null || liq.Count < 1 )
+			// Batches are sent one after another in this loop, so a long run of them does not
+			// deepen the stack.
+			while ( true )
 			{
-				lock ( pending )
+				if ( liq == null || liq.Count < 1 )
 				{
-					if ( pending.Count < 1 )
+					lock ( pending )
 					{
-						Interlocked.Exchange( ref sendState, 0 );
-						RaiseStopped( false );
+						if ( pending.Count < 1 )
+						{
+							Interlocked.Exchange( ref sendState, 0 );
+							RaiseStopped( false );
+							return;
+						}
+						liq = new List<PendingWrite>( );
+						liq.Add( pending.Dequeue( ) );
+					
+						// A batch holds at most 512 entries.
+						while ( pending.Count > 0 && liq.Count < 512 )
+						{
+							liq.Add( pending.Dequeue( ) );
+						}
+					}
+				}
+				bool bNeedExitJob = false;
+				int nResult = ( sslPtr != IntPtr.Zero ? SendThroughHandle( liq, ref bNeedExitJob ) : SendVectors( liq, ref bNeedExitJob ) );
+				if ( !bNeedExitJob && nResult >= 0 )
+				{
+					// A partial send waits for writability with a 10000 timeout and resumes with the
+					// same batch. A failed registration counts as an error.
+					bool bInvoke = PollingService.RegisterWrite( clientFd, new LifecycleChangedHandler( OnWritable ), liq, 10000 );
+					if ( bInvoke )
+					{
 						return;
 					}
-					liq = new List<PendingWrite>( );
-					liq.Add( pending.Dequeue( ) );
-					
-					// A batch holds at most 512 entries.
-					while ( pending.Count > 0 && liq.Count < 512 )
-					{
-						liq.Add( pending.Dequeue( ) );
-					}
+					nResult = -1;
 				}
-			}
-			bool bNeedExitJob = false;
-			int nResult = ( sslPtr != IntPtr.Zero ? SendThroughHandle( liq, ref bNeedExitJob ) : SendVectors( liq, ref bNeedExitJob ) );
-			if ( !bNeedExitJob && nResult >= 0 )
-			{
-				// A partial send waits for writability with a 10000 timeout and resumes with the
-				// same batch. A failed registration counts as an error.
-				bool bInvoke = PollingService.RegisterWrite( clientFd, new LifecycleChangedHandler( OnWritable ), liq, 10000 );
-				if ( bInvoke )
+				Stopped = ( nResult < 0 );
+				if ( Stopped )
 				{
+					Interlocked.Exchange( ref sendState, 0 );
+					RaiseStopped( false );
 					return;
 				}
-				nResult = -1;
+				if ( bNeedExitJob )
+				{
+					liq = null;
+				}
 			}
-			Stopped = ( nResult < 0 );
-			if ( Stopped )
-			{
-				Interlocked.Exchange( ref sendState, 0 );
-				RaiseStopped( false );
-				return;
-			}
-			if ( bNeedExitJob )
-			{
-				SendQueued( null );
-				return;
-			}
-			SendQueued( liq );
 		}
 		//---------------------------------------------------------
 

@@ -82,7 +82,7 @@ namespace AspHost
                 query = target.Substring(mark + 1);
             }
             if (path.IndexOf('%') != -1)
-                path = HttpUtility.UrlDecode(path, Encoding.UTF8);
+                path = HttpUtility.UrlDecode(path.Replace("+", "%2B"), Encoding.UTF8);
             if (Platform.BuiltInSuffixes.Contains(Path.GetExtension(path).TrimStart('.')))
                 return false;
 

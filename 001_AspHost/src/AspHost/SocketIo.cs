@@ -19,6 +19,11 @@ namespace AspHost
     private static IntPtr tempRsa2048;
     internal static IntPtr DefaultContext;
     private static IntPtr[] lockMutexes;
+    // Delegates handed to the library stay referenced here, so they are never collected.
+    private static readonly Func<IntPtr, int, int, IntPtr> tmpRsaCallback = OnTmpRsa;
+    private static readonly Func<IntPtr, IntPtr, IntPtr, ServernameResult> servernameCallback = OnServerName;
+    private static readonly Func<UIntPtr> idCallback = PthreadSelf;
+    private static readonly Action<int, int, IntPtr, int> lockingCallback = OnLock;
 
     private const int RsaF4 = 65537;
     private const string LibC = "libc";
@@ -451,6 +456,7 @@ namespace AspHost
       DefaultContext = IntPtr.Zero;
       SslLibraryInit();
       SslLoadErrorStrings();
+      InitLocking();
     }
 
     #endregion
@@ -495,8 +501,8 @@ namespace AspHost
         throw new Exception( "Use privateKey failure." );
       if ( SslCtxCheckPrivateKey( context ) != 1 )
         throw new Exception( "Check private key failure." );
-      SslCtxSetTmpRsaCallback( context, new Func<IntPtr, int, int, IntPtr>( OnTmpRsa ) );
-      SetServernameCallback( context, new Func<IntPtr, IntPtr, IntPtr, ServernameResult>( OnServerName ) );
+      SslCtxSetTmpRsaCallback( context, tmpRsaCallback );
+      SetServernameCallback( context, servernameCallback );
       ApplyProtocols( context, protocols );
       ApplyCipherList( context, ciphers );
       if ( hosts != null )
@@ -509,8 +515,9 @@ namespace AspHost
           {
             var previous = contextsByHost[host];
             var wasDefault = previous == DefaultContext;
-            FreeContext( previous );
             contextsByHost[host] = context;
+            // The earlier context is freed once no host is left on it.
+            if ( !contextsByHost.Values.Contains( previous ) ) FreeContext( previous );
             if ( wasDefault ) DefaultContext = context;
           }
           if ( host == "*" || DefaultContext == IntPtr.Zero ) DefaultContext = context;
@@ -521,7 +528,7 @@ namespace AspHost
     private static void ApplyProtocols( IntPtr context, string protocols )
     {
       // https://www.openssl.org/docs/ssl/SSL_CTX_set_options.html
-      if ( string.IsNullOrEmpty( protocols ) ) protocols = "TLSv1";
+      if ( string.IsNullOrEmpty( protocols ) ) protocols = "TLSv1.1,TLSv1.2";
       string[] names;
       if ( protocols.IndexOf( " " ) != -1 )
         names = protocols.Split( new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries );
@@ -565,7 +572,8 @@ namespace AspHost
             allowTls12 = true;
             break;
           default:
-            allowTls10 = true;
+            allowTls11 = true;
+            allowTls12 = true;
             break;
         }
       var options = 0;
@@ -621,8 +629,8 @@ namespace AspHost
         lockMutexes[index] = Marshal.AllocHGlobal( 40 );
         MutexInit( lockMutexes[index], IntPtr.Zero );
       }
-      CryptoSetIdCallback( new Func<UIntPtr>( PthreadSelf ) );
-      CryptoSetLockingCallback( new Action<int, int, IntPtr, int>( OnLock ) );
+      CryptoSetIdCallback( idCallback );
+      CryptoSetLockingCallback( lockingCallback );
     }
 
     private static void OnLock( Int32 mode, Int32 index, IntPtr file, Int32 line )

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Mono.Unix.Native;
 using App.IoPolling;
 
@@ -111,7 +112,7 @@ namespace AspHost
 			set
 			{
 				ThrowIfUnusable();
-				base.WriteTimeout = value;
+				UnixSocketApis.SetSendTimeout(this.socketHandle, (long)value);
 			}
 		}
 
@@ -132,8 +133,8 @@ namespace AspHost
 		public override int ReadByte()
 		{
 			byte[] data = new byte[1];
-			// A short or failed read gives 0, the same value as a zero byte.
-			if (Read(data, 0, 1) < 1) return 0;
+			// A short or failed read gives -1, the end of the stream.
+			if (Read(data, 0, 1) < 1) return -1;
 			return data[0];
 		}
 
@@ -185,7 +186,7 @@ namespace AspHost
 				// zero-byte read.
 				for (int i = 0; i < 600; ++i)
 				{
-					p = UnixSocketApis.SendBytesHandleChecked(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
+					p = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
 					if (p != 0) break;
 					System.Threading.Thread.Sleep(15);
 				}
@@ -281,7 +282,7 @@ namespace AspHost
 				else
 				{
 					// 暂时不考虑内存不足、write阻塞的情况。
-					l = UnixSocketApis.SendBytesHandleChecked(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
+					l = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
 				}
 				op.SetTotal(l);
 				if (l < 0)
@@ -492,8 +493,9 @@ namespace AspHost
 				}
 			}
 
-			// Write array.
+			// Write array. The buffers stay pinned until writev returns.
 			UnixSocketApis.IoVector[] iovs = new UnixSocketApis.IoVector[b.Count];
+			GCHandle[] pins = new GCHandle[b.Count];
 			int len = 0;
 
 			// Build array.
@@ -505,17 +507,23 @@ namespace AspHost
 					iovs[i].Length = (UIntPtr)(uint)n; // iov_len
 					len += n;
 				}
-				fixed (byte* b2 = b[i].A)
-				{
-					iovs[i].Base = (void*)(b2 + b[i].dg);
-				}
+				pins[i] = GCHandle.Alloc(b[i].A, GCHandleType.Pinned);
+				iovs[i].Base = (void*)((byte*)pins[i].AddrOfPinnedObject() + b[i].dg);
 			}
 
 			int ret = 0; // No buffer.
 
-			fixed (UnixSocketApis.IoVector* p = iovs)
+			try
 			{
-				ret = UnixSocketApis.WriteV(this.socketHandle, p, iovs.Length);
+				fixed (UnixSocketApis.IoVector* p = iovs)
+				{
+					ret = UnixSocketApis.WriteV(this.socketHandle, p, iovs.Length);
+				}
+			}
+			finally
+			{
+				foreach (GCHandle pin in pins)
+					pin.Free();
 			}
 
 			if (ret == 0) // No buffer.
@@ -654,10 +662,17 @@ namespace AspHost
 		public override void EndWrite(IAsyncResult asyncResult)
 		{
 			IAsyncResult result = asyncResult;
-			// EndWrite only waits; failures are kept on the operation and in the broken flag.
+			// A failure is kept on the operation, HasData for a write and IsFinished for a vector
+			// write, and thrown here once the write has ended.
 			if (!result.IsCompleted)
 			{
 				result.AsyncWaitHandle.WaitOne();
+			}
+			AsyncReadOperation op = result as AsyncReadOperation;
+			AsyncOperation vop = result as AsyncOperation;
+			if ((op != null && op.HasData()) || (vop != null && vop.IsFinished()))
+			{
+				throw new SocketException(10054);
 			}
 		}
 

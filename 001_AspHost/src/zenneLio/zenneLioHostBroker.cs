@@ -160,6 +160,7 @@ namespace zenneLio
 				sb.AppendFormat("Exception's additional information:{0}" + strEnter, exBase.ToString());
 			}
 			sb.AppendFormat(strEnter);
+			this.WriteSysLog(sb.ToString());
 		}
 
 		private ArrayList get_aspxExtList()
@@ -191,49 +192,60 @@ namespace zenneLio
 			};
 			this.qfRequest.Enqueue(qf);
 
-			// The read with CompareExchange(0,0) gives the current slot count; when no slots
-			// remain the request stays queued for an already running worker thread to drain.
-			if (Interlocked.CompareExchange(ref this._clientcout, 0, 0) < 1) return;
+			// A slot is taken atomically; when no slots remain the request stays queued for an
+			// already running worker thread to drain.
+			if (!TakeSlot()) return;
 
 			try
 			{
 				Thread th = new Thread(new ThreadStart(Thd_Execute));
 				th.IsBackground = true;
 				th.Start();
-				// A slot is taken only after the thread has started; if starting throws, the count
-				// is left unchanged.
-				Interlocked.Decrement(ref this._clientcout);
 			}
 			catch
 			{
+				// The slot is returned when the thread can't start.
+				Interlocked.Increment(ref this._clientcout);
 			}
+		}
+
+		private bool TakeSlot()
+		{
+			if (Interlocked.Decrement(ref this._clientcout) >= 0) return true;
+			Interlocked.Increment(ref this._clientcout);
+			return false;
 		}
 
 		private void Thd_Execute() 
 		{			
 			// Each worker drains the shared queue until it is empty, so one thread can serve
 			// requests enqueued by many Add calls.
-			while (this.qfRequest.Count() >=1)
+			do
 			{
-				try
+				while (this.qfRequest.Count() >=1)
 				{
-					QfRequest qf;
-					if (!this.qfRequest.TryDequeue(out qf) || qf.uid < 0 || qf.w == null)
+					try
+					{
+						QfRequest qf;
+						if (!this.qfRequest.TryDequeue(out qf) || qf.uid < 0 || qf.w == null)
+						{
+							break;
+						}
+						_AddPack_(qf);
+						// Refreshes the idle timestamp that CanUnloadForUpdate measures against.
+						this._lngLastReqTicks = CreSequence.Get_Tomorrow_Sequence();
+					}
+					catch (Exception)
 					{
 						break;
-					}
-					_AddPack_(qf);
-					// Refreshes the idle timestamp that CanUnloadForUpdate measures against.
-					this._lngLastReqTicks = CreSequence.Get_Tomorrow_Sequence();
+					}				
 				}
-				catch (Exception)
-				{
-					break;
-				}				
-			}
-			// Returns the slot taken in Add, even when the loop exits early on an exception or an
-			// invalid entry.
-			Interlocked.Increment(ref this._clientcout);
+				// Returns the slot taken in Add, even when the loop exits early on an exception or an
+				// invalid entry.
+				Interlocked.Increment(ref this._clientcout);
+				// A request queued after the queue was seen empty, while Add found no slot, is
+				// drained here.
+			} while (this.qfRequest.Count() >= 1 && TakeSlot());
 		}
 
 		private void _AddPack_(QfRequest p)
@@ -336,7 +348,9 @@ namespace zenneLio
 				}
 				catch (Exception ex)
 				{
-					ex.ToString();
+					// The host stays set, and the server is not told it was unloaded.
+					this.WriteSysLog(ex.ToString());
+					return;
 				}
 				finally
 				{

@@ -27,6 +27,8 @@ namespace App.IoPolling
 			// kqueue returns a descriptor used by every later kevent call; the worker loop only
 			// runs while this field is non-zero.
 			m_kqueue_fd = kqueue();
+			// A failed kqueue is thrown, so PollingService falls back to the poll poller.
+			if (m_kqueue_fd < 0) throw new Exception("kqueue failure.");
 
 			// Background thread so an outstanding kevent wait never keeps the process alive at
 			// exit.
@@ -79,7 +81,7 @@ namespace App.IoPolling
 			if (m_kqueue_fd == 0) return;
 
 			// Setting the field to zero ends the loop in work after the current kevent wait of at
-			// most 145 ms returns.
+			// most 145 ms returns, and work then closes the descriptor.
 			m_kqueue_fd = 0;
 		}
 
@@ -99,13 +101,14 @@ namespace App.IoPolling
 			};
 
 			Int64 dt = PollingService.NowMs();
+			Int32 kq = m_kqueue_fd;
 
 			while (m_kqueue_fd != 0)
 			{
 				Int32 count;
 				fixed (KEvent* v = eventlist)
 				{
-					count = kevent(m_kqueue_fd, null, 0, v, 25, &timeout);
+					count = kevent(kq, null, 0, v, 25, &timeout);
 				}
 
 				// kqueue 每次可自动移除事件, 如果变量 count 较小，可认为事件列表已经很久没有清除
@@ -156,6 +159,7 @@ namespace App.IoPolling
 					ThreadPool.UnsafeQueueUserWorkItem(doCallback, eventItem);
 				}
 			}
+			UnixSocketApis.Close(kq);
 		}
 		// 根据 socket id 查询侦听事件
 		private PendingEntry query(Int32 id)
@@ -200,13 +204,16 @@ namespace App.IoPolling
 
 			List<Int32> remove_list = new List<Int32>();
 
-			foreach (Int32 id in m_dicMyEvent.Keys)
+			lock (m_dicMyEvent)
 			{
-				PendingEntry eventItem = m_dicMyEvent[id];
-				if (eventItem == null) continue;
-				if (m_updt < eventItem.Deadline) continue;
+				foreach (Int32 id in m_dicMyEvent.Keys)
+				{
+					PendingEntry eventItem = m_dicMyEvent[id];
+					if (eventItem == null) continue;
+					if (m_updt < eventItem.Deadline) continue;
 
-				remove_list.Add(id);
+					remove_list.Add(id);
+				}
 			}
 
 			if (remove_list.Count < 1) return;

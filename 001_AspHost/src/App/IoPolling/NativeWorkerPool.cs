@@ -116,11 +116,14 @@ namespace App.IoPolling
 		{
 			if (m_stop) return;
 
+			pthread_mutex_lock(this.mutex);
 			m_stop = true;
-			// Broadcast wakes every waiter so each one sees m_stop before the objects are
-			// destroyed.
+			// Broadcast wakes every waiter so each one sees m_stop, and the objects are destroyed
+			// only once the workers and the monitor have left.
 			pthread_cond_broadcast(this.condition);
 			pthread_mutex_unlock(this.mutex);
+			while (Interlocked.CompareExchange(ref m_thread_count, 0, -1) > 0 || Interlocked.CompareExchange(ref m_thread_locked, 0, -1) != 0)
+				Thread.Sleep(10);
 			pthread_cond_destroy(this.condition);
 			pthread_mutex_destroy(this.mutex);
 			Marshal.FreeHGlobal(this.condition);
@@ -151,6 +154,7 @@ namespace App.IoPolling
 
 				WorkItem[] items = m_taskQueue.ToArray();
 				m_taskQueue.Clear();
+				Interlocked.Add(ref m_task_count, -items.Length);
 
 				List<Object> lst = new List<Object>();
 				foreach (WorkItem c in items) lst.Add(c.State);
@@ -209,8 +213,8 @@ namespace App.IoPolling
 				// m_thread_locked blocks a second monitor until it exits.
 				if (num > 1)
 				{//启用线程数大于1，创建控制监视线程
-					new Thread(监视) { IsBackground = true }.Start();
 					Interlocked.Exchange(ref m_thread_locked, 1);
+					new Thread(监视) { IsBackground = true }.Start();
 					return;
 				}
 
@@ -281,7 +285,7 @@ namespace App.IoPolling
 			WorkItem callback = null;
 			while (true)
 			{
-				if (Interlocked.CompareExchange(ref m_task_count, 0, -1) < 1)
+				if (Interlocked.CompareExchange(ref m_task_count, 0, -1) < 1 && !m_stop)
 				{
 					// A random 3 to 9 s wait spreads out idle timeouts so workers do not all exit
 					// together.

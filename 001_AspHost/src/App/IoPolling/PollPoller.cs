@@ -82,14 +82,12 @@ namespace App.IoPolling
 				for (Int32 i = (Int32)s - 1; i >= 0; i--)
 				{
 					Pollfd pfd = m_pfds[i];
-					// The fd is cut to 16 bits here, so lookups and closes only match descriptors
-					// below 65536.
-					UInt16 id = (UInt16)pfd.fd;
+					Int32 id = pfd.fd;
 
 					if (pfd.revents == 0 && needclear)
 					{
 						PendingEntry qe0;
-						m_dicMyEvent.TryGetValue(id, out qe0);
+						lock (m_dicMyEvent) m_dicMyEvent.TryGetValue(id, out qe0);
 						if (qe0 == null)
 						{
 							// 如果既没有事件侦听，（也非超时）则从 poll 集合移除
@@ -234,6 +232,8 @@ namespace App.IoPolling
 
 			lock (m_pfds)
 			{
+				// Checked again under the lock, since other registrations may have filled the set.
+				if (m_used_count >= maxcount) return false;
 				m_pfds[m_used_count] = pfd;
 				m_used_count++;
 			}
@@ -253,9 +253,12 @@ namespace App.IoPolling
 		/// <returns></returns>
 		private PendingEntry query(Int32 id)
 		{
-			if (!m_dicMyEvent.TryGetValue(id, out PendingEntry eventItem)) return null;
-			m_dicMyEvent.Remove(id);
-			return eventItem;
+			lock (m_dicMyEvent)
+			{
+				if (!m_dicMyEvent.TryGetValue(id, out PendingEntry eventItem)) return null;
+				m_dicMyEvent.Remove(id);
+				return eventItem;
+			}
 		}
 		// 自定义结构，存放回调和自定义数据
 		private class PendingEntry

@@ -16,7 +16,7 @@ namespace App.IoPolling
 		public const int PollOut = 4;
 		public const int ShutdownBoth = 2;
 		public const int PollHangup = 11;
-		public const int ShutdownRead = 3;
+		public const int ShutdownRead = 0;
 		public const int ShutdownWrite = 1;
 
 		// values of socket types
@@ -156,12 +156,12 @@ namespace App.IoPolling
 			MsgPeek = 2;
 			MsgWaitAll = 256;
 			NonBlockFlag = 2048;
-			SendBufferOption = 4097;
-			ReceiveBufferOption = 4098;
-			ReuseAddrOption = 4;
-			SendTimeoutOption = 4101;
-			ReceiveTimeoutOption = 4102;
-			LingerSocketOption = 128;
+			SendBufferOption = 7;
+			ReceiveBufferOption = 8;
+			ReuseAddrOption = 2;
+			SendTimeoutOption = 21;
+			ReceiveTimeoutOption = 20;
+			LingerSocketOption = 13;
 			SocketErrorOption = 4;
 			SocketLevel = 1;
 			NoSignalFlag = 16384;
@@ -170,8 +170,8 @@ namespace App.IoPolling
 			LogSink = null;
 
 			AddressLayout = DetectAddressLayout();
-			// Non-Linux platforms use BSD flag values and SOL_SOCKET 0xFFFF, and send files
-			// through the BSD-style sendfile.
+			// Non-Linux platforms use BSD flag and option values and SOL_SOCKET 0xFFFF, and send
+			// files through the BSD-style sendfile.
 			if (!AspHost.Platform.E())
 			{
 				NoSignalFlag = 131072;
@@ -184,6 +184,7 @@ namespace App.IoPolling
 				SendTimeoutOption = 4101;
 				ReceiveTimeoutOption = 4102;
 				LingerSocketOption = 128;
+				SocketErrorOption = 4103;
 
 				sendFile = SendFileBsd;
 			}
@@ -297,7 +298,8 @@ namespace App.IoPolling
 		public static unsafe int GetPendingBytes(int fd, ref int count)
 		{
 			int status = 0;
-			int rtnValue = Ioctl(fd, 0x4004667F, &status);
+			// FIONREAD is 0x541B on Linux and 0x4004667F on BSD.
+			int rtnValue = Ioctl(fd, AspHost.Platform.E() ? 0x541B : 0x4004667F, &status);
 			count = status;
 			return rtnValue;
 		}
@@ -367,11 +369,11 @@ namespace App.IoPolling
 		/// </summary>
 		public static int BindUnixSocket(string path)
 		{
+			byte[] addr = EncodeUnixPath(path);
 			int s = Socket(AddressFamilyUnix, SockDgram, 0);
 			if (s < 3)
 				throw new System.Net.Sockets.SocketException();
 
-			byte[] addr = EncodeUnixPath(path);
 			if (Bind(s, addr, (uint)addr.Length) != 0)
 			{
 				Close(s);
@@ -1145,7 +1147,7 @@ namespace App.IoPolling
 			}
 		}
 
-		public static unsafe int SendPointerHandleChecked(IntPtr handle, byte* buffer, int offset, int count)
+		public static unsafe int ReceivePointerHandle(IntPtr handle, byte* buffer, int offset, int count)
 		{
 			if (handle == IntPtr.Zero)
 				return -1;
@@ -1156,11 +1158,11 @@ namespace App.IoPolling
 			return AspHost.SocketIo.ReadExactly(handle, buffer, offset, count);
 		}
 
-		public static unsafe int SendBytesHandleChecked(IntPtr handle, byte[] buffer, int offset, int count)
+		public static unsafe int ReceiveBytesHandle(IntPtr handle, byte[] buffer, int offset, int count)
 		{
 			fixed (byte* numPtr = buffer)
 			{
-				return SendPointerHandleChecked(handle, numPtr, offset, count);
+				return ReceivePointerHandle(handle, numPtr, offset, count);
 			}
 		}
 
