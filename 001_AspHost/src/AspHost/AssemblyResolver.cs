@@ -35,7 +35,7 @@ namespace AspHost {
 			probePaths = (binPath ?? "").Split(';');
 			for (int i = 0; i < probePaths.Length; i++)
 				if (probePaths[i].Length > 0)
-					probePaths[i] = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, probePaths[i]);
+					probePaths[i] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, probePaths[i]);
 		}
 
 		/// <summary>  
