@@ -48,8 +48,8 @@ namespace AspHost.Tests
                 bool keep = false;
                 SharedMemoryBlock.ReadRecord(p, ref id, ref socket, ref secure, ref local, ref remote, ref localPort, ref remotePort, ref count, ref keep);
                 Assert.Equal(new object[] { 7, 12, 0L, 80, 40000, 5, true }, new object[] { id, socket, secure, localPort, remotePort, count, keep });
-                Assert.Equal("127.0.0.1", Platform.A(local));
-                Assert.Equal("127.0.0.2", Platform.A(remote));
+                Assert.Equal("127.0.0.1", Platform.FormatIPv4(local));
+                Assert.Equal("127.0.0.2", Platform.FormatIPv4(remote));
                 Assert.Equal(7, SharedMemoryBlock.ReadRecordId(p));
                 Assert.Equal(12, SharedMemoryBlock.ReadRecordCounter(p));
 

@@ -7,7 +7,7 @@ namespace AspHost
 		/// </summary>
 		private static long CurrentTicks()
 		{
-			return Platform.I();
+			return Platform.NowMs();
 		}
 	}
 }

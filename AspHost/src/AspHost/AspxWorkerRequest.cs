@@ -138,8 +138,8 @@ namespace AspHost
 
             this.SetRequestId(os);
 
-            localAddr = Platform.A(local_ip);
-            addr = Platform.A(remote_ip);
+            localAddr = Platform.FormatIPv4(local_ip);
+            addr = Platform.FormatIPv4(remote_ip);
 
             string path = "";
             // The request line must be parsed before any header lookup, because this call also
@@ -185,9 +185,9 @@ namespace AspHost
 
             if (content_length > 0)
             {
-                // The body bytes already present in the native buffer are copied out before F.G is
-                // called on the header. The reader starts from those bytes and reads the rest, up
-                // to content_length, from the socket or pipeline handle.
+                // The body bytes already present in the native buffer are copied out before
+                // ClearHeader is called on the header. The reader starts from those bytes and reads
+                // the rest, up to content_length, from the socket or TLS handle.
                 byte[] data = SharedMemoryBlock.ReadUnconsumed(header);
                 SharedMemoryBlock.ClearHeader(header);
                 this.mPreloadedReader = new AspRequestEntityReader(
@@ -1109,7 +1109,7 @@ namespace AspHost
 
             if (SERVER_VERSION == "")
             {
-                string opSystemDescription = Platform.a();
+                string opSystemDescription = Platform.OsDescription();
 
                 SERVER_VERSION = string.Format("{0}/{1}", new object[] { "Quarino", "5.8.2.16" });
 
@@ -1249,12 +1249,12 @@ namespace AspHost
 
         private unsafe void SetCork(bool isCork)
         {
-            if (!Platform.E()) return;
+            if (!Platform.IsLinux()) return;
 
             byte b = isCork ? (byte)1 : (byte)0;
 
             // Level 6 is IPPROTO_TCP and option 3 is TCP_CORK. This is applied only on platforms
-            // where Platform.E() is true.
+            // where Platform.IsLinux() is true.
             UnixSocketApis.SetSockOpt(this.mOsHandle, 6, 3, &b, 1);  // IPPROTO_TCP, TCP_CORK
         }
         #endregion

@@ -155,9 +155,9 @@ namespace AspHost
             env["owin.ResponseBody"] = responseBody;
             env["owin.CallCancelled"] = CancellationToken.None;
             env["owin.Version"] = "1.0";
-            env["server.RemoteIpAddress"] = Platform.A(remoteIp);
+            env["server.RemoteIpAddress"] = Platform.FormatIPv4(remoteIp);
             env["server.RemotePort"] = remotePort.ToString();
-            env["server.LocalIpAddress"] = Platform.A(localIp);
+            env["server.LocalIpAddress"] = Platform.FormatIPv4(localIp);
             env["server.LocalPort"] = localPort.ToString();
 
             Task task;

@@ -37,7 +37,7 @@ namespace AspHost
         /// <summary>
         /// True on Linux, where TCP_CORK and Linux sendfile apply.
         /// </summary>
-        public static bool E()
+        public static bool IsLinux()
         {
             return isLinux;
         }
@@ -45,7 +45,7 @@ namespace AspHost
         /// <summary>
         /// Milliseconds of a monotonic clock.
         /// </summary>
-        public static long I()
+        public static long NowMs()
         {
             return System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
         }
@@ -64,7 +64,7 @@ namespace AspHost
         /// <summary>
         /// The folder of this assembly, ending in '/'.
         /// </summary>
-        public static string h()
+        public static string AssemblyDirectory()
         {
             return Path.GetDirectoryName(typeof(Platform).Assembly.Location) + "/";
         }
@@ -72,7 +72,7 @@ namespace AspHost
         /// <summary>
         /// The dotted IPv4 text of a sin_addr value.
         /// </summary>
-        public static string A(uint address)
+        public static string FormatIPv4(uint address)
         {
             return new System.Net.IPAddress(address).ToString();
         }
@@ -80,7 +80,7 @@ namespace AspHost
         /// <summary>
         /// A short description of the operating system for the Server header, such as "(Linux)".
         /// </summary>
-        public static string a()
+        public static string OsDescription()
         {
             Utsname name;
             if (Syscall.uname(out name) != 0)

@@ -45,7 +45,7 @@ namespace App.IoPolling
 
         public static long NowMs()
         {
-            return Platform.I();
+            return Platform.NowMs();
         }
 
         /// <summary>

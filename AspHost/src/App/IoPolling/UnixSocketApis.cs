@@ -172,7 +172,7 @@ namespace App.IoPolling
 			AddressLayout = DetectAddressLayout();
 			// Non-Linux platforms use BSD flag and option values and SOL_SOCKET 0xFFFF, and send
 			// files through the BSD-style sendfile.
-			if (!AspHost.Platform.E())
+			if (!AspHost.Platform.IsLinux())
 			{
 				NoSignalFlag = 131072;
 				NonBlockFlag = 4;
@@ -191,7 +191,7 @@ namespace App.IoPolling
 
 			// An optional "NAME: value" file overrides the defaults. Unknown keys, lines without
 			// exactly one value, and unparsable numbers are skipped.
-			string s = AspHost.Platform.h() + "os.def";
+			string s = AspHost.Platform.AssemblyDirectory() + "os.def";
 			if (!System.IO.File.Exists(s))
 				return;
 
@@ -299,7 +299,7 @@ namespace App.IoPolling
 		{
 			int status = 0;
 			// FIONREAD is 0x541B on Linux and 0x4004667F on BSD.
-			int rtnValue = Ioctl(fd, AspHost.Platform.E() ? 0x541B : 0x4004667F, &status);
+			int rtnValue = Ioctl(fd, AspHost.Platform.IsLinux() ? 0x541B : 0x4004667F, &status);
 			count = status;
 			return rtnValue;
 		}
@@ -462,7 +462,7 @@ namespace App.IoPolling
 				while (true)
 				{
 					isw++;
-					long msVal = AspHost.Platform.I();
+					long msVal = AspHost.Platform.NowMs();
 
 					rtnValue = Mono.Unix.Native.Syscall.poll(pfds, timeoutMs);
 					if (rtnValue == 0)
@@ -492,7 +492,7 @@ namespace App.IoPolling
 						return -1;
 					}
 
-					timeoutMs -= (int)(AspHost.Platform.I() - msVal);
+					timeoutMs -= (int)(AspHost.Platform.NowMs() - msVal);
 					if (timeoutMs <= 10 || isw >= 3)
 						break;
 
@@ -682,7 +682,7 @@ namespace App.IoPolling
 		public static unsafe int SetTcpCork(int fd, bool enable)
 		{
 			// TCP_CORK is applied only on Linux; other platforms get -1 and no syscall is made.
-			if (!AspHost.Platform.E())
+			if (!AspHost.Platform.IsLinux())
 				return -1;
 			int num = 0;
 			if (enable)
@@ -693,7 +693,7 @@ namespace App.IoPolling
 
 		public static unsafe int GetTcpCork(int fd, ref bool enabled)
 		{
-			if (!AspHost.Platform.E())
+			if (!AspHost.Platform.IsLinux())
 				return -1;
 			int num = 0;
 			int size = IntPtr.Size;
@@ -1259,7 +1259,7 @@ namespace App.IoPolling
 
 			while (true)
 			{
-				connectionTime = AspHost.Platform.I();
+				connectionTime = AspHost.Platform.NowMs();
 
 				ready = Mono.Unix.Native.Syscall.poll(pfds, 1u, timeoutMs);
 				if (ready > 0)
@@ -1286,7 +1286,7 @@ namespace App.IoPolling
 						return -1;
 				}
 
-				tConsumed = (int)(AspHost.Platform.I() - connectionTime);
+				tConsumed = (int)(AspHost.Platform.NowMs() - connectionTime);
 				timeoutMs = timeoutMs - tConsumed;
 				if (timeoutMs < 5)
 					return 0;
@@ -1315,7 +1315,7 @@ namespace App.IoPolling
 
 			while (true)
 			{
-				connectionTime = AspHost.Platform.I();
+				connectionTime = AspHost.Platform.NowMs();
 
 				ready = Mono.Unix.Native.Syscall.poll(pfds, 1u, timeoutMs);
 				if (ready > 0)
@@ -1341,7 +1341,7 @@ namespace App.IoPolling
 						return -1;
 				}
 
-				tConsumed = (int)(AspHost.Platform.I() - connectionTime);
+				tConsumed = (int)(AspHost.Platform.NowMs() - connectionTime);
 				timeoutMs = timeoutMs - tConsumed;
 				if (timeoutMs <= 5)
 					return 0;
@@ -1370,7 +1370,7 @@ namespace App.IoPolling
 		/// </summary>
 		public static unsafe int EnsureTcpOption(int fd, int minimum)
 		{
-			if (!AspHost.Platform.E())
+			if (!AspHost.Platform.IsLinux())
 				return 0;
 
 			int curVal = 0;
@@ -1392,7 +1392,7 @@ namespace App.IoPolling
 
 		public static unsafe int ReadTcpOption(int fd)
 		{
-			if (!AspHost.Platform.E())
+			if (!AspHost.Platform.IsLinux())
 				return 0;
 
 			int curVal = 0;
