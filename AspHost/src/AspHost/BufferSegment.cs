@@ -1,13 +1,13 @@
 namespace AspHost
 {
     /// <summary>
-    /// One buffer of a vectored write: the bytes (A), the offset of the first byte not yet sent
-    /// (dg) and the count still to send (a).
+    /// One buffer of a vectored write: the bytes, the offset of the first byte not yet sent and
+    /// the count still to send.
     /// </summary>
     internal sealed class BufferSegment
     {
-        public byte[] A;
-        public int dg;
-        public int a;
+        public byte[] Buffer;
+        public int Offset;
+        public int Count;
     }
 }

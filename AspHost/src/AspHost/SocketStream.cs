@@ -397,12 +397,12 @@ namespace AspHost
 			}
 			else
 			{
-				bool epoll_in_for_next_writev = false;
-				int l = this.WriteVectorBuffers(op.Segments, ref epoll_in_for_next_writev);
+				bool finished = false;
+				int l = this.WriteVectorBuffers(op.Segments, ref finished);
 				// A partial write with no error registers again and returns without signalling, so
 				// the handle is set only when everything is written, on error, or when
 				// registration fails.
-				if (l > -1 && !epoll_in_for_next_writev)
+				if (l > -1 && !finished)
 				{
 					if (PollingService.RegisterWrite(this.socketHandle, this.OnVectorWritable, op, 30000))
 					{
@@ -427,13 +427,13 @@ namespace AspHost
 		/// <summary>
 		/// 逐个缓冲区写向 SSL 客户端（零拷贝）。
 		/// </summary>
-		private int WriteSecureBuffers(IList<BufferSegment> b, ref bool epoll_in_for_next_writev)
+		private int WriteSecureBuffers(IList<BufferSegment> b, ref bool finished)
 		{
 			int len = 0;
 			foreach (BufferSegment p in b)
 			{
 				// Only positive lengths are summed, so the flag is set once w reaches that total.
-				if (p.a > 0) len += p.a;
+				if (p.Count > 0) len += p.Count;
 			}
 
 			int w;
@@ -443,13 +443,13 @@ namespace AspHost
 				for (int i = 0; i < b.Count; ++i)
 				{
 					BufferSegment p = b[i];
-					if (p.a < 1) continue;
-					int r = (int)UnixSocketApis.SendBytesHandle(this.secureHandle, p.A, p.dg, p.a); // ssl write with zero-copying.
+					if (p.Count < 1) continue;
+					int r = UnixSocketApis.SendBytesHandle(this.secureHandle, p.Buffer, p.Offset, p.Count); // ssl write with zero-copying.
 					if ( r < 1 )
 					{
 						// A zero TLS write returns the bytes written so far so the caller waits
 						// for writability, and a negative one returns -1.
-						epoll_in_for_next_writev = (w == len);
+						finished = (w == len);
 						if (r >= 0)
 						{
 							return w;
@@ -461,17 +461,17 @@ namespace AspHost
 					}
 
 					w += r;
-					p.a -= r;
-					p.dg += r;
+					p.Count -= r;
+					p.Offset += r;
 					// The rest of the buffer is not written yet. Write it in the next round.
-					if (p.a > 0)
+					if (p.Count > 0)
 					{
-						// Stepping i back retries the same segment, whose a and dg were already
-						// moved by r.
+						// Stepping i back retries the same segment, whose Count and Offset
+						// were already moved by r.
 						--i; // set i back to the uncompleted buffer.
 					}
 				}
-				epoll_in_for_next_writev = (w == len);
+				finished = (w == len);
 				return w;
 			}
 		}
@@ -486,7 +486,7 @@ namespace AspHost
 			{
 				// Empty segments are removed from the caller's own list before the vector is
 				// built.
-				if (b[i].a <= 0)
+				if (b[i].Count <= 0)
 				{
 					b.RemoveAt(i);
 					--i;
@@ -503,12 +503,12 @@ namespace AspHost
 			{
 				iovs[i] = default(UnixSocketApis.IoVector);
 				{
-					int n = b[i].a > 0 ? b[i].a : 0;
+					int n = b[i].Count > 0 ? b[i].Count : 0;
 					iovs[i].Length = (UIntPtr)(uint)n; // iov_len
 					len += n;
 				}
-				pins[i] = GCHandle.Alloc(b[i].A, GCHandleType.Pinned);
-				iovs[i].Base = (void*)((byte*)pins[i].AddrOfPinnedObject() + b[i].dg);
+				pins[i] = GCHandle.Alloc(b[i].Buffer, GCHandleType.Pinned);
+				iovs[i].Base = (void*)((byte*)pins[i].AddrOfPinnedObject() + b[i].Offset);
 			}
 
 			int ret = 0; // No buffer.
@@ -538,22 +538,22 @@ namespace AspHost
 			else if( ret > 0 ) // Write part.
 			{
 				// Written bytes are taken from segments in order. With segments of 10 and 20 and
-				// ret 15, the first drops to 0 and the second keeps 15 with dg advanced by 5.
+				// ret 15, the first drops to 0 and the second keeps 15 with Offset advanced by 5.
 				int nRemoved=ret;
 
 				// Subtract bytes of written from the buffers.
 				foreach( BufferSegment p in b )
 				{
-					if( p.a==0 ) continue;
-					int nCurrRemoved = nRemoved - p.a;
+					if( p.Count==0 ) continue;
+					int nCurrRemoved = nRemoved - p.Count;
 					if (nCurrRemoved <= 0)
 					{
-						p.a -= nRemoved;
-						p.dg += nRemoved;
+						p.Count -= nRemoved;
+						p.Offset += nRemoved;
 						return ret;
 					}
 
-					p.a = 0; // Set the base writing block finished.
+					p.Count = 0; // Set the base writing block finished.
 					nRemoved = nCurrRemoved; // Go to the next writing blocks.
 				}
 				return ret;
