@@ -12,7 +12,7 @@ namespace AspHost
     internal sealed class AsyncOperation : IAsyncResult
     {
         internal IList<BufferSegment> Segments;
-        private bool finished;
+        private bool failed;
 
         private bool cancelled;
         private AsyncCallback callback;
@@ -45,8 +45,8 @@ namespace AspHost
         public WaitHandle AsyncWaitHandle { get { return this.waitHandle; } }
         public bool CompletedSynchronously { get { return false; } }
         public bool IsCompleted { get { return this.completed; } }
-        internal bool IsFinished() { return this.finished; }
-        internal void SetFinished(bool finished) { this.finished = finished; }
+        internal bool IsFailed() { return this.failed; }
+        internal void SetFailed(bool failed) { this.failed = failed; }
         internal bool IsCancelled() { return this.cancelled; }
         internal void SetCancelled(bool cancelled) { this.cancelled = cancelled; }
         internal AsyncCallback GetCallback() { return this.callback; }

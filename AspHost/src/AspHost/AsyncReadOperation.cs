@@ -20,9 +20,9 @@ namespace AspHost
         private int secondOffset;
         private int secondCount;
         /// <summary>
-        /// HasData and Done are plain flags with no link to the buffers; the caller sets them.
+        /// The failed and done flags have no link to the buffers; the caller sets them.
         /// </summary>
-        private bool hasData;
+        private bool failed;
         private bool done;
         private AsyncCallback callback;
 
@@ -44,8 +44,8 @@ namespace AspHost
         internal void SetSecondOffset(int secondOffset) { this.secondOffset = secondOffset; }
         internal int GetSecondCount() { return this.secondCount; }
         internal void SetSecondCount(int secondCount) { this.secondCount = secondCount; }
-        internal void SetHasData(bool hasData) { this.hasData = hasData; }
-        internal bool HasData() { return this.hasData; }
+        internal void SetFailed(bool failed) { this.failed = failed; }
+        internal bool IsFailed() { return this.failed; }
         internal void SetDone(bool done) { this.done = done; }
         internal bool IsDone() { return this.done; }
         internal AsyncCallback GetCallback() { return this.callback; }

@@ -145,14 +145,11 @@ namespace AspHost
 		{
 			ThrowIfUnusable();
 
-			AsyncReadOperation created = new AsyncReadOperation(userStateObject);
-			created.SetBuffer(bytes);
-			// The count slot receives the buffer position and the offset slot the byte count, and
-			// every read path below uses them that way.
-			created.SetCount(offset);
-			created.SetOffset(count);
-			created.SetCallback(callback);
-			AsyncReadOperation op = created;
+			AsyncReadOperation op = new AsyncReadOperation(userStateObject);
+			op.SetBuffer(bytes);
+			op.SetOffset(offset);
+			op.SetCount(count);
+			op.SetCallback(callback);
 
 			// 一次最多读取 count， 而不是全部读取，是一种流式读取。
 			// 先返回预置的数据。
@@ -160,15 +157,15 @@ namespace AspHost
 			{
 				// copy bytes from buffer...
 				int l = Math.Min(count, prelude.Length - preludeOffset);
-				// Prelude bytes go to the position held in the count slot, and that slot then
-				// advances while the offset slot, which holds the bytes still wanted, shrinks by
-				// l. For example, with offset 0, count 100 and 40 prelude bytes left, 40 are
-				// copied, the position becomes 40, 60 remain wanted and Total is 40.
-				Buffer.BlockCopy(prelude, preludeOffset, op.GetBuffer(), op.GetCount(), l);
+				// Prelude bytes go to the offset, which then advances while the count of bytes
+				// still wanted shrinks by l. For example, with offset 0, count 100 and 40 prelude
+				// bytes left, 40 are copied, the offset becomes 40, 60 remain wanted and Total is
+				// 40.
+				Buffer.BlockCopy(prelude, preludeOffset, op.GetBuffer(), op.GetOffset(), l);
 				this.preludeOffset += l;
 				op.SetTotal(l);
-				op.SetCount(op.GetCount() + l);
-				op.SetOffset(op.GetOffset() - l);
+				op.SetOffset(op.GetOffset() + l);
+				op.SetCount(op.GetCount() - l);
 				op.SetCompleted(true);
 				((AutoResetEvent)op.AsyncWaitHandle).Set();
 				if (callback != null)
@@ -186,17 +183,17 @@ namespace AspHost
 				// zero-byte read.
 				for (int i = 0; i < 600; ++i)
 				{
-					p = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
+					p = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetOffset(), op.GetCount());
 					if (p != 0) break;
 					System.Threading.Thread.Sleep(15);
 				}
 				op.SetTotal(p);
-				op.SetCount(op.GetCount() + (p>0 ? p : 0));
-				op.SetOffset(op.GetOffset() - (p > 0 ? p : 0));
+				op.SetOffset(op.GetOffset() + (p>0 ? p : 0));
+				op.SetCount(op.GetCount() - (p > 0 ? p : 0));
 				op.SetCompleted(true);
-				// Here HasData marks a failed read, and a negative result also marks the stream
+				// IsFailed marks a failed read, and a negative result also marks the stream
 				// broken so that later calls throw.
-				op.SetHasData((p < 0));
+				op.SetFailed((p < 0));
 				if (p < 0)
 				{
 					broken = true;
@@ -215,7 +212,7 @@ namespace AspHost
 				broken = true;
 				op.SetTotal(-1);
 				op.SetCompleted(true);
-				op.SetHasData(true);
+				op.SetFailed(true);
 				((AutoResetEvent)op.AsyncWaitHandle).Set();
 				if (callback != null)
 				{
@@ -267,7 +264,7 @@ namespace AspHost
 			// Any stage other than Open ends the read with -1 and marks the stream broken.
 			if (stage != LifecycleStage.Open)
 			{
-				op.SetHasData(true);
+				op.SetFailed(true);
 				op.SetTotal(-1);
 				broken = true;
 			}
@@ -277,17 +274,17 @@ namespace AspHost
 				int l;
 				if (secureHandle == System.IntPtr.Zero)
 				{
-					l = UnixSocketApis.ReceiveBytes(this.socketHandle, op.GetBuffer(), op.GetCount(), op.GetOffset(), ref status);
+					l = UnixSocketApis.ReceiveBytes(this.socketHandle, op.GetBuffer(), op.GetOffset(), op.GetCount(), ref status);
 				}
 				else
 				{
 					// 暂时不考虑内存不足、write阻塞的情况。
-					l = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetCount(), op.GetOffset());
+					l = UnixSocketApis.ReceiveBytesHandle(this.secureHandle, op.GetBuffer(), op.GetOffset(), op.GetCount());
 				}
 				op.SetTotal(l);
 				if (l < 0)
 				{
-					op.SetHasData(true);
+					op.SetFailed(true);
 					broken = true;
 				}
 			}
@@ -370,7 +367,7 @@ namespace AspHost
 
 			if (!PollingService.RegisterWrite(this.socketHandle, this.OnVectorWritable, op, 30000))
 			{
-				op.SetFinished(true);
+				op.SetFailed(true);
 				op.SetCompleted(true);
 				((AutoResetEvent)op.AsyncWaitHandle).Set();
 				if (op.GetCallback() != null)
@@ -389,11 +386,11 @@ namespace AspHost
 		{
 			AsyncOperation op = (AsyncOperation)state;
 			// Vector writes go on only at the Opening stage, and any other stage marks the
-			// operation finished and the stream broken.
+			// operation failed and the stream broken.
 			if (stage != LifecycleStage.Opening)
 			{
 				broken = true;
-				op.SetFinished(true);
+				op.SetFailed(true);
 			}
 			else
 			{
@@ -413,7 +410,7 @@ namespace AspHost
 				}
 				if (l < 0)
 				{
-					op.SetFinished(true);
+					op.SetFailed(true);
 				}
 			}
 			op.SetCompleted(true);
@@ -619,40 +616,39 @@ namespace AspHost
 
 				AsyncReadOperation op = new AsyncReadOperation(userStateObject);
 				op.SetSecondBuffer(bytes);
-				// As in reads, the second offset slot holds the bytes remaining and the second
-				// count slot the position. For example, with offset 0 and count 100, a direct
-				// write of 30 stores position 30 and 70 remaining.
-				op.SetSecondOffset(count);
-				op.SetSecondCount(offset);
+				// The second offset and count hold what is left after the direct write. For
+				// example, with offset 0 and count 100, a direct write of 30 stores offset 30 and
+				// 70 remaining.
+				op.SetSecondCount(count);
+				op.SetSecondOffset(offset);
 				op.SetCallback(callback);
-				AsyncReadOperation write_result = op;
 
 				// When the direct write took everything, the operation completes before BeginWrite
 				// returns.
 				if (count < 1)
 				{
-					write_result.SetCompleted(true);
-					((AutoResetEvent)write_result.AsyncWaitHandle).Set();
-					if (write_result.GetCallback() != null)
+					op.SetCompleted(true);
+					((AutoResetEvent)op.AsyncWaitHandle).Set();
+					if (op.GetCallback() != null)
 					{
-						write_result.GetCallback().BeginInvoke(write_result, null, null);
+						op.GetCallback().BeginInvoke(op, null, null);
 					}
 				}
 				else
 				{
-					if (!PollingService.RegisterWrite(this.socketHandle, this.OnWritable, write_result, 30000))
+					if (!PollingService.RegisterWrite(this.socketHandle, this.OnWritable, op, 30000))
 					{
-						write_result.SetCompleted(true);
-						write_result.SetHasData(true);
-						((AutoResetEvent)write_result.AsyncWaitHandle).Set();
-						if (write_result.GetCallback() != null)
+						op.SetCompleted(true);
+						op.SetFailed(true);
+						((AutoResetEvent)op.AsyncWaitHandle).Set();
+						if (op.GetCallback() != null)
 						{
-							write_result.GetCallback().BeginInvoke(write_result, null, null);
+							op.GetCallback().BeginInvoke(op, null, null);
 						}
 					}
 				}
 
-				return write_result;
+				return op;
 			}
 		}
 
@@ -662,15 +658,15 @@ namespace AspHost
 		public override void EndWrite(IAsyncResult asyncResult)
 		{
 			IAsyncResult result = asyncResult;
-			// A failure is kept on the operation, HasData for a write and IsFinished for a vector
-			// write, and thrown here once the write has ended.
+			// A failure is kept on the operation, for a write and for a vector write alike, and
+			// thrown here once the write has ended.
 			if (!result.IsCompleted)
 			{
 				result.AsyncWaitHandle.WaitOne();
 			}
 			AsyncReadOperation op = result as AsyncReadOperation;
 			AsyncOperation vop = result as AsyncOperation;
-			if ((op != null && op.HasData()) || (vop != null && vop.IsFinished()))
+			if ((op != null && op.IsFailed()) || (vop != null && vop.IsFailed()))
 			{
 				throw new SocketException(10054);
 			}
@@ -687,29 +683,29 @@ namespace AspHost
 			if (stage != LifecycleStage.Opening)
 			{
 				broken = true;
-				op.SetHasData(true);
+				op.SetFailed(true);
 			}
 			else
 			{
 				int l = 0;
 				if (secureHandle == System.IntPtr.Zero)
 				{
-					l = UnixSocketApis.SendBytes(this.socketHandle, op.GetSecondBuffer(), op.GetSecondCount(), op.GetSecondOffset());
+					l = UnixSocketApis.SendBytes(this.socketHandle, op.GetSecondBuffer(), op.GetSecondOffset(), op.GetSecondCount());
 				}
 				else
 				{
 					// 暂时不考虑内存不足、write阻塞的情况。
-					l = UnixSocketApis.SendBytesHandle(this.secureHandle, op.GetSecondBuffer(), op.GetSecondCount(), op.GetSecondOffset());
+					l = UnixSocketApis.SendBytesHandle(this.secureHandle, op.GetSecondBuffer(), op.GetSecondOffset(), op.GetSecondCount());
 				}
-				// A short send moves position and remaining by l and waits again, so EndWrite
+				// A short send moves the offset and the count remaining by l and waits again, so EndWrite
 				// returns only after the whole buffer is sent or the write fails.
-				if (l > -1 && l < op.GetSecondOffset())
+				if (l > -1 && l < op.GetSecondCount())
 				{
 					// Returned value of 'write' may be less than requested. The rest of the buffer is sent later.
 					// 因为某些未知原因，socket缓冲区可能暂时不能发送这么多数据。
 					// 我们在这里继续发送余下的，而不是立刻交给用户逻辑让用户继续发。
-					op.SetSecondCount(op.GetSecondCount() + l);
-					op.SetSecondOffset(op.GetSecondOffset() - l);
+					op.SetSecondOffset(op.GetSecondOffset() + l);
+					op.SetSecondCount(op.GetSecondCount() - l);
 					if (PollingService.RegisterWrite(this.socketHandle, this.OnWritable, op, 30000))
 					{
 						return;
@@ -721,7 +717,7 @@ namespace AspHost
 				}
 				if (l < 0)
 				{
-					op.SetHasData(true);
+					op.SetFailed(true);
 				}
 			}
 			op.SetCompleted(true);
