@@ -772,7 +772,7 @@ namespace AspHost
 
         private void OnWorkerEnd(AsyncWriter e)
         {
-            core.End(e.LastResult, e.IsFinished);
+            core.End(e.RequestId, e.KeepAlive);
         }
 
         /// <summary>

@@ -25,15 +25,15 @@ namespace AspHost {
 		int sendState;
 		readonly int clientFd;
 		readonly IntPtr sslPtr = IntPtr.Zero;
-		bool waitDrain;
+		bool keepAlive;
 		int notifyState;
 		bool stopped;
-		int lastResult;
+		int requestId;
 
 		//--------------------------------------------------
-		public AsyncWriter( int server, int client, IntPtr sslPtr, Action<AsyncWriter> onSendErrorListener )
+		public AsyncWriter( int requestId, int client, IntPtr sslPtr, Action<AsyncWriter> onSendErrorListener )
 		{
-			LastResult = server;
+			RequestId = requestId;
 			this.clientFd = client;
 			this.sslPtr = sslPtr;
 			this.onStopped = onSendErrorListener;
@@ -89,7 +89,7 @@ namespace AspHost {
 			}
 			return true;
 		}
-		public void Close( bool bWaitThread )
+		public void Close( bool keepAlive )
 		{
 			if ( 0 != Interlocked.CompareExchange( ref notifyState, 0, -1 ) )
 			{
@@ -100,7 +100,7 @@ namespace AspHost {
 			{
 				return;
 			}
-			waitDrain = bWaitThread;
+			this.keepAlive = keepAlive;
 			lock ( pending )
 			{
 				if ( pending.Count > 0 )
@@ -171,22 +171,22 @@ namespace AspHost {
 				stopped = value;
 			}
 		}
-		public bool IsFinished
+		public bool KeepAlive
 		{
 			get
 			{
-				return waitDrain && !Stopped;
+				return keepAlive && !Stopped;
 			}
 		}
-		public int LastResult
+		public int RequestId
 		{
 			get
 			{
-				return lastResult;
+				return requestId;
 			}
 			private set
 			{
-				lastResult = value;
+				requestId = value;
 			}
 		}
 		unsafe int SendVectors( IList<PendingWrite> liq, ref bool bNeedExitJob )
@@ -222,7 +222,7 @@ namespace AspHost {
 			{
 				fixed ( UnixSocketApis.IoVector* pVectors = vectors )
 				{
-					nSent = UnixSocketApis.WriteV( clientFd, ( void* ) pVectors, vectors.Length );
+					nSent = UnixSocketApis.WriteV( clientFd, pVectors, vectors.Length );
 				}
 			}
 			finally
@@ -350,7 +350,7 @@ namespace AspHost {
 				{
 					// A partial send waits for writability with a 10000 timeout and resumes with the
 					// same batch. A failed registration counts as an error.
-					bool bInvoke = PollingService.RegisterWrite( clientFd, new LifecycleChangedHandler( OnWritable ), liq, 10000 );
+					bool bInvoke = PollingService.RegisterWrite( clientFd, OnWritable, liq, 10000 );
 					if ( bInvoke )
 					{
 						return;
