@@ -12,20 +12,19 @@ namespace AspHost.Tests
         private sealed class Site : IHostResponse
         {
             public string Root;
-            public string VirtualPath = "/";
+            public string VirtualPath { get; set; } = "/";
             public string HandlerPath;
-            public string Method { get { return Root; } }
-            public void ReasonPhrase(string value) { }
-            public string Path { get { return VirtualPath; } }
-            public string Protocol { get { return "test"; } }
-            public void Write(int index, byte[] buffer, int count) { }
-            public void Redirect(string url) { }
-            public bool ContainsHeader(string name, string value) { return value == HandlerPath; }
-            public void End(int status, bool flag = false) { }
+            public string PhysicalPath { get { return Root; } }
+            public void SetSiteName(string value) { }
+            public string SiteName { get { return "test"; } }
+            public void AddCacheData(int requestId, byte[] data, int cacheTime) { }
+            public void WriteSysLog(string message) { }
+            public bool IsHttpHandlersUrl(string verb, string absolutePath) { return absolutePath == HandlerPath; }
+            public void End(int requestId, bool keepAlive = false) { }
             public Encoding ResponseEncoding { get { return Encoding.UTF8; } }
-            public PathMapCache Context { get { return new PathMapCache(); } }
+            public PathMapCache PathCache { get { return new PathMapCache(); } }
             public void Attach(IAspxRequestBroker broker) { }
-            public long ContentLength { get { return 0; } }
+            public long TickCount { get { return 0; } }
         }
 
         private static Site MakeSite(string virtualPath)

@@ -38,13 +38,13 @@ namespace AspHost
             AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
             AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
             TaskScheduler.UnobservedTaskException += OnTaskScheduleException;
-            Context = new PathMapCache();
+            PathCache = new PathMapCache();
             HostFlags = GetHashCode();
             AspxEngine = new AspxEngineWrapper(this);
             delayUnloadTask = new NativeWorkerPool(ThreadPriority.AboveNormal);
             // Native socket helpers write their log text through this object's syslog path, so
             // their messages land in the same log as the host's own.
-            UnixSocketApis.LogSink = Redirect;
+            UnixSocketApis.LogSink = WriteSysLog;
             try
             {
                 // Setting the loader optimization may throw once the domain is already set up, so
@@ -176,7 +176,7 @@ namespace AspHost
         /// <summary>
         /// 当前计时
         /// </summary>
-        public long ContentLength
+        public long TickCount
         {
             get { return CurrentTicks(); }
         }
@@ -206,7 +206,7 @@ namespace AspHost
             {
                 // Sends a dummy request through HttpRuntime so that the application starts before
                 // real traffic arrives. Its output is thrown away.
-                string initPath = Path + "/__jws_start_init";
+                string initPath = VirtualPath + "/__jws_start_init";
                 var output = new StringWriter();
                 HttpRuntime.ProcessRequest(new SimpleWorkerRequest(initPath, null, output));
                 output.Dispose();
@@ -324,7 +324,7 @@ namespace AspHost
             string path = wr.GetUriPath();
             // A request for the application root without a trailing slash, such as "/app", is
             // redirected to "/app/" so that relative URLs resolve.
-            if (!String.IsNullOrEmpty(path) && Path == path && path[path.Length - 1] != '/')
+            if (!String.IsNullOrEmpty(path) && VirtualPath == path && path[path.Length - 1] != '/')
             {
                 SendRedirect(wr, path + "/");
                 return;
@@ -346,13 +346,13 @@ namespace AspHost
                 {
                 }
                 wr.CloseConnection();
-                Redirect(string.Format("DEBUG: AspApplicationHost when the request is processed, the emergence of the 'ThreadAbortException' abnormal. Site name:{0}", Protocol));
-                Redirect(string.Format("  URL: {0}", path));
+                WriteSysLog(string.Format("DEBUG: AspApplicationHost when the request is processed, the emergence of the 'ThreadAbortException' abnormal. Site name:{0}", SiteName));
+                WriteSysLog(string.Format("  URL: {0}", path));
             }
             catch (Exception ex)
             {
                 wr.CloseConnection();
-                Redirect(string.Format("DEBUG: AspApplicationHost process request error.\n{0}", ex));
+                WriteSysLog(string.Format("DEBUG: AspApplicationHost process request error.\n{0}", ex));
             }
         }
        /// <summary>
@@ -406,7 +406,7 @@ namespace AspHost
                 owin = new OwinAdapter(
                         fullClassName,
                         appbinPath,
-                        Path)
+                        VirtualPath)
                 {
                     RequestCompleted = new OwinAdapter.OwinRequestCallback(End)
                 };
@@ -414,7 +414,7 @@ namespace AspHost
             catch (Exception ex)
             {
                 owin = null;
-                Redirect(string.Format("OWIN Adapter failed to initialize.{0}{1}", Environment.NewLine, ex));
+                WriteSysLog(string.Format("OWIN Adapter failed to initialize.{0}{1}", Environment.NewLine, ex));
             }
         }
         #endregion
@@ -485,7 +485,7 @@ namespace AspHost
 
                 if (null != AppHost)
                 {
-                    AppHost.HostUnloaded(Protocol, HostFlags, unPendingSocks);
+                    AppHost.HostUnloaded(SiteName, HostFlags, unPendingSocks);
                 }
 
                 AspxEngine = null;
@@ -534,9 +534,9 @@ namespace AspHost
         /// <summary>
         /// 当worker完成处理请求时调用此方法
         /// </summary>
-        /// <param name="fd">客户端套接字句柄指针标识符</param>
-		/// <param name="keepalive">为true 则保持连接</param>
-        public void End(int fd, bool keepalive = false)
+        /// <param name="requestId">请求标识</param>
+		/// <param name="keepAlive">为true 则保持连接</param>
+        public void End(int requestId, bool keepAlive = false)
         {
             var ustatus = unloadStatus; // 避免可能的优化问题
             try
@@ -546,7 +546,7 @@ namespace AspHost
                 // the fallbacks are used from then on.
                 if (_allowInternalCall && hostInternalCall != null)
                 {
-                    hostInternalCall.AspNetReqEnd(fd, keepalive);
+                    hostInternalCall.AspNetReqEnd(requestId, keepAlive);
                     return;
                 }
             }
@@ -556,34 +556,34 @@ namespace AspHost
             }
             if (AspNetReqEnd != null)
             {
-                AspNetReqEnd(fd, keepalive);
+                AspNetReqEnd(requestId, keepAlive);
                 return;
             }
             if (AppHost != null)
             {
-                AppHost.ReqEnd(fd, keepalive);
+                AppHost.ReqEnd(requestId, keepAlive);
             }
         }
         /// <summary>
         /// 写系统日志
         /// </summary>
-        /// <param name="txt">文字</param>
-        public void Redirect(string txt)
+        /// <param name="message">文字</param>
+        public void WriteSysLog(string message)
         {
             if (AppHost != null)
-                AppHost.WriteSysLog(txt);
+                AppHost.WriteSysLog(message);
         }
         /// <summary>
         /// 添加项目缓存
         /// </summary>
-        /// <param name="key">键</param>
+        /// <param name="requestId">键</param>
         /// <param name="data">文件二进制数据</param>
-        /// <param name="length">二进制长度</param>
-        public void Write(int key, byte[] data, int length)
+        /// <param name="cacheTime">缓存秒数</param>
+        public void AddCacheData(int requestId, byte[] data, int cacheTime)
         {
             if (AppHost == null)
                 return;
-            AppHost.AddCacheData(key, length, data);
+            AppHost.AddCacheData(requestId, cacheTime, data);
         }
 
 
@@ -720,7 +720,7 @@ namespace AspHost
         /// <summary>
         /// 返回当前应用程序域所对应抽象化后的物理路径
         /// </summary>
-        public string Method
+        public string PhysicalPath
         {
             // The path is read lazily from the domain data and cached. It throws if ".appPath"
             // isn't set.
@@ -730,7 +730,7 @@ namespace AspHost
         /// <summary>
         /// 返回当前应用程序域所对应虚拟路径
         /// </summary>
-        public string Path
+        public string VirtualPath
         {
             get { return virtualPath ?? (virtualPath = AppDomain.CurrentDomain.GetData(".appVPath").ToString()); }
         }
@@ -760,7 +760,7 @@ namespace AspHost
 		/// <summary>
 		/// 站点名称，这仅用于显示
 		/// </summary>
-		public string Protocol
+		public string SiteName
         {
             get { return siteName; }
         }
@@ -768,17 +768,17 @@ namespace AspHost
         /// <summary>
         /// 设置站点名称
         /// </summary>
-        public void ReasonPhrase(string value)
+        public void SetSiteName(string value)
         {
             siteName = value;
         }
 
-        private PathMapCache context;
+        private PathMapCache pathCache;
 
-        public PathMapCache Context
+        public PathMapCache PathCache
         {
-            get { return context; }
-            private set { context = value; }
+            get { return pathCache; }
+            private set { pathCache = value; }
         }
 
 		/// <summary>
@@ -860,7 +860,7 @@ namespace AspHost
 
         private readonly Dictionary<string, bool> httpHandlersCache = new Dictionary<string, bool>();
 
-        public bool ContainsHeader(string verb, string absolutePath)
+        public bool IsHttpHandlersUrl(string verb, string absolutePath)
         {
             // The cache key joins verb and path, for example "GET_/app/x.ashx". Results are cached
             // forever, so later changes to web.config aren't seen.

@@ -123,10 +123,10 @@ namespace AspHost
         {
             // The value read here is used as a timestamp. BuildHeaderBytes subtracts it from a
             // later reading of the same call to get the elapsed time.
-            this.mLastActionTime = core.ContentLength;
+            this.mLastActionTime = core.TickCount;
             this.mHeaderPtr = header;
-            this.unknowAppPath = core.Path;
-            this.unknowQuery = core.Method;
+            this.unknowAppPath = core.VirtualPath;
+            this.unknowQuery = core.PhysicalPath;
 
             this.core = core;
 
@@ -153,7 +153,7 @@ namespace AspHost
                 path = HttpUtility.UrlDecode(path.Replace("+", "%2B"), Encoding.UTF8);
             
 
-            this.mPathCache = core.Context;
+            this.mPathCache = core.PathCache;
 
 
 
@@ -521,16 +521,16 @@ namespace AspHost
         {
             filePath = path;
             pathInfo = "";
-            if (string.IsNullOrEmpty(path) || core.ContainsHeader(verb, path))
+            if (string.IsNullOrEmpty(path) || core.IsHttpHandlersUrl(verb, path))
                 return;
 
-            string appPath = core.Path;
+            string appPath = core.VirtualPath;
             for (int i = path.IndexOf('/', 1); i > 0; i = path.IndexOf('/', i + 1))
             {
                 string part = path.Substring(0, i);
                 if (!part.StartsWith(appPath, StringComparison.Ordinal))
                     continue;
-                string physical = Path.Combine(core.Method, part.Substring(appPath.Length).TrimStart('/'));
+                string physical = Path.Combine(core.PhysicalPath, part.Substring(appPath.Length).TrimStart('/'));
                 if (File.Exists(physical))
                 {
                     filePath = part;
@@ -628,7 +628,7 @@ namespace AspHost
             string headerName = GetKnownResponseHeaderName(index);
             if (string.IsNullOrEmpty(headerName))
             {
-                core.Redirect("DEBUG: ASP-REQUEST-WORKER-007 : index=" + index.ToString());
+                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-007 : index=" + index.ToString());
                 return;
             }
             SendUnknownResponseHeader(headerName, value);
@@ -742,7 +742,7 @@ namespace AspHost
                 {
                     try { SendHeaders(); } catch { mReqKeepAlive = false; }
                 }
-                core.Redirect("DEBUG: ASP-REQUEST-WORKER-003. ip=" + addr);
+                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-003. ip=" + addr);
             }
             IsOkReadWrite = false;
             if (this.mOsWorker.Stopped) mReqKeepAlive = false;
@@ -763,7 +763,7 @@ namespace AspHost
             }
             catch (Exception)
             {
-                core.Redirect("DEBUG: ASP-REQUEST-WORKER-002");
+                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-002");
                 mReqKeepAlive = false;
                 CloseConnection();
                 throw;
@@ -921,7 +921,7 @@ namespace AspHost
             try
             {
                 int readedSize = this.mPreloadedReader.Read(buffer, 0, size);
-                this.mLastActionTime = core.ContentLength;
+                this.mLastActionTime = core.TickCount;
                 return readedSize;
             }
             catch (Exception)
@@ -966,7 +966,7 @@ namespace AspHost
                 Buffer.BlockCopy(data, 0, part, 0, length);
                 data = part;
             }
-            core.Write(this.RequestId(), data, this.mExpireSeconds);
+            core.AddCacheData(this.RequestId(), data, this.mExpireSeconds);
         }
         #endregion
 
@@ -1052,7 +1052,7 @@ namespace AspHost
                 if (value.ToLower() != "identity")
                 {
                     mHContentLength = true;
-                    core.Redirect("DEBUG: ASP-REQUEST-WORKER-TRANSFER-CHUNKED.");
+                    core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-TRANSFER-CHUNKED.");
                 }
             }
             else if (string.Compare(name, "Content-Type", true) == 0)
@@ -1136,7 +1136,7 @@ namespace AspHost
             if (data == IntPtr.Zero || length < 1 || mOsWorker.Stopped)
             {
                 if (mOsWorker.Stopped) IsOkReadWrite = false;
-                core.Redirect("DEBUG: ASP-REQUEST-WORKER-010. ERROR. data null:" + (data == IntPtr.Zero).ToString() + ", length:" + length);
+                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-010. ERROR. data null:" + (data == IntPtr.Zero).ToString() + ", length:" + length);
 
                 throw new Exception();
             }
@@ -1219,7 +1219,7 @@ namespace AspHost
         private byte[] BuildHeaderBytes()
         {
             if (ElapsedTime() == 0)
-                SetElapsedTime(core.ContentLength - mLastActionTime);
+                SetElapsedTime(core.TickCount - mLastActionTime);
 
             StringBuilder statusLine = new StringBuilder();
             statusLine.Append(Sk);

@@ -5,23 +5,24 @@ namespace AspHost
 {
     interface IHostResponse
     {
-        string Method { get; }
+        string PhysicalPath { get; }
         /// <summary>
-        /// Write-only; the phrase can be set but not read back through this interface.
+        /// Write-only; the name can be set but not read back through this interface.
         /// </summary>
-        void ReasonPhrase(string value);
-        string Path { get; }
-        string Protocol { get; }
+        void SetSiteName(string value);
+        string VirtualPath { get; }
+        string SiteName { get; }
         /// <summary>
-        /// The start offset comes before the buffer, unlike the order in Stream.Write.
+        /// The request id comes first and the cache time last, unlike the order in
+        /// IAspxRequestBroker.AddCacheData.
         /// </summary>
-        void Write(int index, byte[] buffer, int count);
-        void Redirect(string url);
-        bool ContainsHeader(string name, string value);
-        void End(int status, bool flag = false);
+        void AddCacheData(int requestId, byte[] data, int cacheTime);
+        void WriteSysLog(string message);
+        bool IsHttpHandlersUrl(string verb, string absolutePath);
+        void End(int requestId, bool keepAlive = false);
         Encoding ResponseEncoding { get; }
-        PathMapCache Context { get; }
+        PathMapCache PathCache { get; }
         void Attach(IAspxRequestBroker broker);
-        long ContentLength { get; }
+        long TickCount { get; }
     }
 }

@@ -50,11 +50,11 @@ namespace zenneLio {
 				IHostResponse host = (IHostResponse)ApplicationHostFactory.CreateApplicationHost(siteName, typeof(AspHostAgent), vPath, pPath);
 				// If the host reports a different path than the one passed in, creation is treated
 				// as failed.
-				if (host.Method != pPath) {
+				if (host.PhysicalPath != pPath) {
 					throw new Exception("Create application host failed, Please check the web.cofing.");
 				}
 
-				host.ReasonPhrase(siteName);
+				host.SetSiteName(siteName);
 				host.Attach(broker);
 
 				return ((AspHostAgent)host).AspxEngine;
