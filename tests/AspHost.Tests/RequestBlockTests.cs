@@ -50,8 +50,8 @@ namespace AspHost.Tests
                 Assert.Equal(new object[] { 7, 12, 0L, 80, 40000, 5, true }, new object[] { id, socket, secure, localPort, remotePort, count, keep });
                 Assert.Equal("127.0.0.1", Platform.FormatIPv4(local));
                 Assert.Equal("127.0.0.2", Platform.FormatIPv4(remote));
-                Assert.Equal(7, SharedMemoryBlock.ReadRecordId(p));
-                Assert.Equal(12, SharedMemoryBlock.ReadRecordCounter(p));
+                Assert.Equal(7, SharedMemoryBlock.ReadRequestId(p));
+                Assert.Equal(12, SharedMemoryBlock.ReadSocket(p));
 
                 Assert.Equal("ab", Encoding.ASCII.GetString(SharedMemoryBlock.ReadUnconsumed(p)));
                 SharedMemoryBlock.ClearHeader(p);

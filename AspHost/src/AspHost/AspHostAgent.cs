@@ -39,7 +39,7 @@ namespace AspHost
             AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
             TaskScheduler.UnobservedTaskException += OnTaskScheduleException;
             PathCache = new PathMapCache();
-            HostFlags = GetHashCode();
+            HostKey = GetHashCode();
             AspxEngine = new AspxEngineWrapper(this);
             delayUnloadTask = new NativeWorkerPool(ThreadPriority.AboveNormal);
             // Native socket helpers write their log text through this object's syslog path, so
@@ -146,26 +146,26 @@ namespace AspHost
         /// 将客户端请求加入处理队列，
         /// <para>如果队列已满或者正在卸载，则向客户端返回“Server Busy”并结束请求。</para>
         /// </summary>
-        /// <param name="fd">客户端套接字句柄指针描述符</param>
-        internal unsafe void DispatchNativeRequest(long fd)
+        /// <param name="block">客户端请求块指针</param>
+        internal unsafe void DispatchNativeRequest(long block)
         {
             // Admission control. Connections are refused with a 503 while unloading, after the
             // pool is destroyed, or once more than 3000 items are waiting. Every refused
             // connection is still ended, so the native side can release it.
             if (delayUnloadTask == null || unloadStatus || delayUnloadTask.QueuedCount() > 3000)
             {
-                int socket = SharedMemoryBlock.ReadRecordCounter((byte*)fd);
+                int socket = SharedMemoryBlock.ReadSocket((byte*)block);
                 // Descriptors 0 to 2 are the standard streams, and they are never written to.
                 if (socket > 2)
                     SendServerBusy(socket);
-                int hc = SharedMemoryBlock.ReadRecordId((byte*)fd);
-                End(hc, false);
+                int requestId = SharedMemoryBlock.ReadRequestId((byte*)block);
+                End(requestId, false);
                 return;
             }
 
             // The enqueue time is stored so that the worker can drop requests that waited too long
             // in the queue.
-            delayUnloadTask.QueueItem(RunWorkForUnloadAborting, new RequestState { Buffer = (byte*)fd, StartTicks = CurrentTicks() });
+            delayUnloadTask.QueueItem(RunWorkForUnloadAborting, new RequestState { Buffer = (byte*)block, StartTicks = CurrentTicks() });
         }
 
         internal void SetNativeHandle(long fd)
@@ -231,11 +231,11 @@ namespace AspHost
         private unsafe void RunWorkForUnloadAborting(object o)
         {
             RequestState arg = (RequestState)o;
-            var fd = arg.Buffer;
-            var hc = SharedMemoryBlock.ReadRecordId(fd);
+            var block = arg.Buffer;
+            var requestId = SharedMemoryBlock.ReadRequestId(block);
             // A request id of 0 means the native connection is already gone, so nothing is sent or
             // ended.
-            if (hc == 0)
+            if (requestId == 0)
             {
                 return;
             }
@@ -246,10 +246,10 @@ namespace AspHost
             // instead of being run, because the client has likely given up by then.
             if (CurrentTicks() - arg.StartTicks > 12 * 1000 || unloadStatus)
             {
-                var socket = SharedMemoryBlock.ReadRecordCounter(fd);
+                var socket = SharedMemoryBlock.ReadSocket(block);
                 if (socket > 2)
                     SendServerBusy(socket);
-                End(hc, false);
+                End(requestId, false);
 
                 return;
             }
@@ -263,13 +263,13 @@ namespace AspHost
                 {
                     // When OWIN takes the request, it finishes it through its RequestCompleted
                     // callback, which is End. So this method must not end it again.
-                    if (owin.InvokeRequestAsync(fd))
+                    if (owin.InvokeRequestAsync(block))
                         return;
                 }
                 catch (Exception ex)
                 {
-                    SendErrorBytes(SharedMemoryBlock.ReadRecordCounter(fd), ex);
-                    End(hc, false);
+                    SendErrorBytes(SharedMemoryBlock.ReadSocket(block), ex);
+                    End(requestId, false);
                     return;
                 }
             }
@@ -280,7 +280,7 @@ namespace AspHost
                 // The counter tracks requests that are running, so that unload can wait for them
                 // to drain.
                 Interlocked.Increment(ref clientRequstWorkingCounter);
-                ProcessReqInit(fd);
+                ProcessReqInit(block);
             }
             finally
             {
@@ -291,11 +291,11 @@ namespace AspHost
         /// <summary>
         /// 请求处理核心
         /// </summary>
-        /// <param name="fd">socket指针</param>
-        private unsafe void ProcessReqInit(byte* fd)
+        /// <param name="block">请求块指针</param>
+        private unsafe void ProcessReqInit(byte* block)
         {
-            int hc = SharedMemoryBlock.ReadRecordId(fd);
-            if (hc == 0)
+            int requestId = SharedMemoryBlock.ReadRequestId(block);
+            if (requestId == 0)
             {
                 return;
             }
@@ -303,22 +303,22 @@ namespace AspHost
             // the queue.
             if (unloadStatus)
             {
-                SendServerBusy(SharedMemoryBlock.ReadRecordCounter(fd));
-                End(hc, false);
+                SendServerBusy(SharedMemoryBlock.ReadSocket(block));
+                End(requestId, false);
                 return;
             }
             AspxWorkerRequest wr;
             try
             {
                 //创建已经初始化后的HttpWorkerRequest
-                wr = new AspxWorkerRequest(this, fd);
+                wr = new AspxWorkerRequest(this, block);
                 wr.IsAvailable();
             }
             catch (Exception)
             {
                 // If the worker request can't be built, the connection is ended without a
                 // response.
-                End(hc, false);
+                End(requestId, false);
                 return;
             }
             string path = wr.GetUriPath();
@@ -483,9 +483,9 @@ namespace AspHost
                     }
                 }
 
-                if (null != AppHost)
+                if (null != broker)
                 {
-                    AppHost.HostUnloaded(SiteName, HostFlags, unPendingSocks);
+                    broker.HostUnloaded(SiteName, HostKey, unPendingSocks);
                 }
 
                 AspxEngine = null;
@@ -522,10 +522,7 @@ namespace AspHost
         /// </summary>
         private void GetInternalCallStatus()
         {
-            var adid = AppDomain.CurrentDomain.Id;
-            // The second condition compares the domain id with itself, so it is always true. The
-            // result rests only on CheckInternalCall.
-            _allowInternalCall = hostInternalCall.CheckInternalCall() && AppDomain.CurrentDomain.Id == adid;
+            _allowInternalCall = hostInternalCall.CheckInternalCall();
         }
         #endregion
 
@@ -559,9 +556,9 @@ namespace AspHost
                 AspNetReqEnd(requestId, keepAlive);
                 return;
             }
-            if (AppHost != null)
+            if (broker != null)
             {
-                AppHost.ReqEnd(requestId, keepAlive);
+                broker.ReqEnd(requestId, keepAlive);
             }
         }
         /// <summary>
@@ -570,8 +567,8 @@ namespace AspHost
         /// <param name="message">文字</param>
         public void WriteSysLog(string message)
         {
-            if (AppHost != null)
-                AppHost.WriteSysLog(message);
+            if (broker != null)
+                broker.WriteSysLog(message);
         }
         /// <summary>
         /// 添加项目缓存
@@ -581,9 +578,9 @@ namespace AspHost
         /// <param name="cacheTime">缓存秒数</param>
         public void AddCacheData(int requestId, byte[] data, int cacheTime)
         {
-            if (AppHost == null)
+            if (broker == null)
                 return;
-            AppHost.AddCacheData(requestId, cacheTime, data);
+            broker.AddCacheData(requestId, cacheTime, data);
         }
 
 
@@ -661,9 +658,8 @@ namespace AspHost
                 string[] paths = httphandler[i].Path.Split(',');
                 if (paths.Length < 1)
                     continue;
-                foreach (var path in paths)
+                foreach (var p in paths)
                 {
-                    var p = path;
                     if (p == "*") continue;                    
                     // "*.*" means every extension is handled, so the result collapses to the
                     // single entry "*".
@@ -689,16 +685,16 @@ namespace AspHost
         }
         #endregion
 
-        #region ================ HostFlags ================
+        #region ================ HostKey ================
 
-        private int hostFlags;
+        private int hostKey;
         /// <summary>
         /// 当前宿主实例标识
         /// </summary>
-        internal int HostFlags
+        internal int HostKey
         {
-            get { return hostFlags; }
-            private set { hostFlags = value; }
+            get { return hostKey; }
+            private set { hostKey = value; }
         }
         #endregion
 
@@ -735,7 +731,7 @@ namespace AspHost
             get { return virtualPath ?? (virtualPath = AppDomain.CurrentDomain.GetData(".appVPath").ToString()); }
         }
 
-        internal AppDomain GetAppDomain { get { return AppDomain.CurrentDomain; }  }
+        internal AppDomain Domain { get { return AppDomain.CurrentDomain; }  }
 		#endregion
 
 		#region AppDomain 内部reqend方法指针
@@ -745,7 +741,7 @@ namespace AspHost
 		/// </summary>
 		public void Attach(IAspxRequestBroker ab)
 		{
-			AppHost = ab;
+			broker = ab;
             // The broker's ReqEnd is wrapped in a native function pointer and back into a
             // delegate, so that End can call it directly.
             var ptr = Marshal.GetFunctionPointerForDelegate(new Action<int, bool>(ab.ReqEnd));
@@ -796,11 +792,11 @@ namespace AspHost
         /// <summary>
         /// 反射方法通道
         /// </summary>
-        private IAspxRequestBroker AppHost;
+        private IAspxRequestBroker broker;
 
         private bool disposed;
 
-        private readonly ReaderWriterLockSlim inposeLock = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim handlersLock = new ReaderWriterLockSlim();
 
         #endregion
 
@@ -869,7 +865,7 @@ namespace AspHost
             bool result;
             try
             {
-                inposeLock.EnterReadLock();
+                handlersLock.EnterReadLock();
                 lockTaken = true;
                 bool cached;
                 if (httpHandlersCache.TryGetValue(url, out cached))
@@ -877,8 +873,8 @@ namespace AspHost
             }
             finally
             {
-                if (lockTaken || inposeLock.IsReadLockHeld)
-                    inposeLock.ExitReadLock();
+                if (lockTaken || handlersLock.IsReadLockHeld)
+                    handlersLock.ExitReadLock();
             }
             // The handler lookup runs outside any lock. Two threads may compute the same key, and
             // the first one to store it wins.
@@ -886,7 +882,7 @@ namespace AspHost
             lockTaken = false;
             try
             {
-                inposeLock.EnterWriteLock();
+                handlersLock.EnterWriteLock();
                 lockTaken = true;
                 if (httpHandlersCache.ContainsKey(url))
                     return result;
@@ -894,8 +890,8 @@ namespace AspHost
             }
             finally
             {
-                if (lockTaken || inposeLock.IsWriteLockHeld)
-                    inposeLock.ExitWriteLock();
+                if (lockTaken || handlersLock.IsWriteLockHeld)
+                    handlersLock.ExitWriteLock();
             }
             return result;
         }
@@ -1035,7 +1031,7 @@ namespace AspHost
             if (disposed)
                 return;
             disposed = true;
-            inposeLock.Dispose();
+            handlersLock.Dispose();
         }
         #endregion
 

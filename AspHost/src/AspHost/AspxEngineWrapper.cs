@@ -75,7 +75,7 @@ namespace AspHost {
 			// kept alive by this object.
 			// The agent is called through its proxy, so the request runs in the site's domain.
 			AspHostAgent agent = host;
-			processCallback = new Action<long>(fd => agent.DispatchNativeRequest(fd));
+			processCallback = new Action<long>(block => agent.DispatchNativeRequest(block));
 			return Marshal.GetFunctionPointerForDelegate(processCallback);
 		}
 
@@ -91,14 +91,14 @@ namespace AspHost {
 		}
 
 		public AppDomain Domain {
-			get { return host.GetAppDomain; }
+			get { return host.Domain; }
 		}
 
         /// <summary>
         /// 获取宿主HashKey
         /// </summary>
         public int HostKey {
-			get { return host.HostFlags; }
+			get { return host.HostKey; }
 		}
 	}
 }

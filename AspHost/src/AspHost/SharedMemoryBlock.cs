@@ -75,89 +75,89 @@ namespace AspHost
 
     public static unsafe void WriteRecord(
       byte* block,
-      int recordId,
-      int counter,
-      long longValue,
-      uint firstUnsigned,
-      uint secondUnsigned,
-      int firstValue,
-      int secondValue,
-      int thirdValue,
-      bool flag )
+      int requestId,
+      int socket,
+      long sslHandle,
+      uint localAddress,
+      uint remoteAddress,
+      int localPort,
+      int remotePort,
+      int keepAliveCount,
+      bool keepAlive )
     {
       // 0
-      *( int* )( block + RecordOffset ) = recordId;
+      *( int* )( block + RecordOffset ) = requestId;
       block += RecordOffset + sizeof( int );
       // 4
-      *( int* )( block ) = counter;
+      *( int* )( block ) = socket;
       block += sizeof( int );
       // 8
-      *( long* )( block ) = longValue;
+      *( long* )( block ) = sslHandle;
       block += sizeof( long );
 
       // 16
-      *( int* )( block ) = ( int )firstUnsigned;
+      *( int* )( block ) = ( int )localAddress;
       block += sizeof( int );
       // 20
-      *( int* )( block ) = ( int )secondUnsigned;
+      *( int* )( block ) = ( int )remoteAddress;
       block += sizeof( int );
 
       // 24
-      *( int* )( block ) = firstValue;
+      *( int* )( block ) = localPort;
       block += sizeof( int );
 
       // 28
-      *( int* )( block ) = secondValue;
+      *( int* )( block ) = remotePort;
       block += sizeof( int );
 
       // 32
-      *( int* )( block ) = thirdValue;
+      *( int* )( block ) = keepAliveCount;
       block += sizeof( int );
 
       // 36
-      *( int* )( block ) = flag ? 1 : 0;
+      *( int* )( block ) = keepAlive ? 1 : 0;
     }
 
-    public static unsafe int ReadRecordCounter( byte* block )
+    public static unsafe int ReadSocket( byte* block )
     {
       return *( int* )( block + RecordOffset + sizeof( int ) );
     }
 
-    public static unsafe int ReadRecordId( byte* block )
+    public static unsafe int ReadRequestId( byte* block )
     {
       return *( int* )( block + RecordOffset );
     }
 
     public static unsafe void ReadRecord(
       byte* block,
-      ref int recordId,
-      ref int counter,
-      ref long longValue,
-      ref uint firstUnsigned,
-      ref uint secondUnsigned,
-      ref int firstValue,
-      ref int secondValue,
-      ref int thirdValue,
-      ref bool flag )
+      ref int requestId,
+      ref int socket,
+      ref long sslHandle,
+      ref uint localAddress,
+      ref uint remoteAddress,
+      ref int localPort,
+      ref int remotePort,
+      ref int keepAliveCount,
+      ref bool keepAlive )
     {
       byte* ptr = block + RecordOffset;
-      recordId = ( *( int* )ptr );
+      requestId = ( *( int* )ptr );
       ptr += sizeof( int );
-      counter = ( *( int* )ptr );
+      socket = ( *( int* )ptr );
       ptr += sizeof( int );
-      longValue = ( *( long* )ptr );
+      sslHandle = ( *( long* )ptr );
       ptr += sizeof( long );
-      firstUnsigned = ( *( uint* )ptr );
+      localAddress = ( *( uint* )ptr );
       ptr += sizeof( uint );
-      secondUnsigned = ( *( uint* )ptr );
+      remoteAddress = ( *( uint* )ptr );
       ptr += sizeof( uint );
-      firstValue = ( *( int* )ptr );
+      localPort = ( *( int* )ptr );
       ptr += sizeof( int );
-      secondValue = ( *( int* )ptr );
+      remotePort = ( *( int* )ptr );
       ptr += sizeof( int );
-      thirdValue = ( *( int* )ptr );
+      keepAliveCount = ( *( int* )ptr );
       ptr += sizeof( int );
-      flag = ( *( int* )ptr ) == 1;
+      keepAlive = ( *( int* )ptr ) == 1;
     }
 
     #endregion
