@@ -26,15 +26,15 @@ namespace AspHost
     {
         readonly IHostResponse core;
         string mMediaFilePath = "";  // file path
-        readonly string pi = "";  // path info
-        readonly string Vy = "";  // verb, Exp: GET, POST, HEAD.
-        readonly string St = "";  // query string
-        readonly string Sk = "";  // HTTP/1.1 ... HTTP/x.x
+        readonly string mPathInfo = "";  // path info
+        readonly string mVerb = "";  // verb, Exp: GET, POST, HEAD.
+        readonly string mQueryString = "";  // query string
+        readonly string mHttpVersion = "";  // HTTP/1.1 ... HTTP/x.x
         bool mReqKeepAlive = true;  // keep-alive
 
-        #region unkownHeader
-        readonly string unknowQuery = "";
-        readonly string unknowAppPath = "";
+        #region app paths
+        readonly string mAppPathTranslated = "";
+        readonly string mAppPath = "";
         #endregion
 
 
@@ -66,9 +66,9 @@ namespace AspHost
 
 
         #region ip & port
-        readonly string addr = "0.0.0.0";  // remote's IP address
-        int dPort = 1024;   // remote's port
-        int lp = 80;  // local port
+        readonly string remoteAddr = "0.0.0.0";  // remote's IP address
+        int remotePort = 1024;   // remote's port
+        int localPort = 80;  // local port
         string localAddr = "0.0.0.0";  // local server's IP address
         #endregion
 
@@ -85,7 +85,7 @@ namespace AspHost
 
         #region os handles
         readonly int mOsHandle;  // socket.
-        readonly long mOsHandle2;  // pipeline handle.
+        readonly long mSslHandle;  // TLS handle.
         readonly int mKeepAliveCount;
         #endregion
 
@@ -125,26 +125,26 @@ namespace AspHost
             // later reading of the same call to get the elapsed time.
             this.mLastActionTime = core.TickCount;
             this.mHeaderPtr = header;
-            this.unknowAppPath = core.VirtualPath;
-            this.unknowQuery = core.PhysicalPath;
+            this.mAppPath = core.VirtualPath;
+            this.mAppPathTranslated = core.PhysicalPath;
 
             this.core = core;
 
             uint local_ip = 0, remote_ip = 0;
-            int os = 0;
-            SharedMemoryBlock.ReadRecord(header, ref os, ref mOsHandle,
-                ref mOsHandle2, ref local_ip, ref remote_ip,
-                ref lp, ref dPort, ref mKeepAliveCount, ref mReqKeepAlive);
+            int requestId = 0;
+            SharedMemoryBlock.ReadRecord(header, ref requestId, ref mOsHandle,
+                ref mSslHandle, ref local_ip, ref remote_ip,
+                ref localPort, ref remotePort, ref mKeepAliveCount, ref mReqKeepAlive);
 
-            this.SetRequestId(os);
+            this.SetRequestId(requestId);
 
             localAddr = Platform.FormatIPv4(local_ip);
-            addr = Platform.FormatIPv4(remote_ip);
+            remoteAddr = Platform.FormatIPv4(remote_ip);
 
             string path = "";
             // The request line must be parsed before any header lookup, because this call also
             // fills mNameValueCollection. GetUnknownRequestHeader below returns null until then.
-            this.ParseRequestLine(header, ref this.Vy, ref path, ref this.St, ref this.Sk);
+            this.ParseRequestLine(header, ref this.mVerb, ref path, ref this.mQueryString, ref this.mHttpVersion);
 
 
             // un-escape the path
@@ -161,7 +161,7 @@ namespace AspHost
             // failure without unwrapping it.
             try
             {
-                GetPathsFromUri(core, this.Vy, path, out this.mMediaFilePath, out this.pi);
+                GetPathsFromUri(core, this.mVerb, path, out this.mMediaFilePath, out this.mPathInfo);
             }
             catch (Exception ex)
             {
@@ -169,7 +169,7 @@ namespace AspHost
             }
 
 
-            this.mOsWorker = new AsyncWriter(os, mOsHandle, new IntPtr(mOsHandle2), this.OnWorkerEnd);
+            this.mOsWorker = new AsyncWriter(requestId, mOsHandle, new IntPtr(mSslHandle), this.OnWorkerEnd);
             this.strCharSetText = "; charset=" + core.ResponseEncoding.WebName;
 
             // A missing, unparsable or negative Content-Length is treated as 0, and then no body
@@ -191,7 +191,7 @@ namespace AspHost
                 byte[] data = SharedMemoryBlock.ReadUnconsumed(header);
                 SharedMemoryBlock.ClearHeader(header);
                 this.mPreloadedReader = new AspRequestEntityReader(
-                        mOsHandle, mOsHandle2,
+                        mOsHandle, mSslHandle,
                         data, content_length);
             }
         }
@@ -280,31 +280,32 @@ namespace AspHost
 
         public override string GetAppPath()
         {
-            return this.unknowAppPath;
+            return this.mAppPath;
         }
 
         public override string GetAppPathTranslated()
         {
-            return this.unknowQuery;
+            return this.mAppPathTranslated;
         }
 
         /// <summary>
-        /// The result is unknowQuery joined with the part of the file path after the app path. For
-        /// example, with app path "/app" and file path "/app/x.aspx", the result is unknowQuery +
-        /// "/" + "/x.aspx". A file path outside the app path maps to unknowQuery itself.
+        /// The result is mAppPathTranslated joined with the part of the file path after the app
+        /// path. For example, with app path "/app" and file path "/app/x.aspx", the result is
+        /// mAppPathTranslated + "/" + "/x.aspx". A file path outside the app path maps to
+        /// mAppPathTranslated itself.
         /// </summary>
         public override string GetFilePathTranslated()
         {
             string filePath = GetFilePath();
-            if (filePath == unknowAppPath || string.IsNullOrEmpty(filePath))
-                return this.unknowQuery;
+            if (filePath == mAppPath || string.IsNullOrEmpty(filePath))
+                return this.mAppPathTranslated;
 
-            if (filePath.StartsWith(this.unknowAppPath))
-                filePath = filePath.Substring(this.unknowAppPath.Length);
+            if (filePath.StartsWith(this.mAppPath))
+                filePath = filePath.Substring(this.mAppPath.Length);
             else
-                return this.unknowQuery;
+                return this.mAppPathTranslated;
 
-            return this.unknowQuery + (string.IsNullOrEmpty(filePath) ? "" : "/") + filePath;
+            return this.mAppPathTranslated + (string.IsNullOrEmpty(filePath) ? "" : "/") + filePath;
         }
 
         public override string GetFilePath()
@@ -319,7 +320,7 @@ namespace AspHost
 
         public override int GetLocalPort()
         {
-            return this.lp;
+            return this.localPort;
         }
 
         /// <summary>
@@ -349,13 +350,13 @@ namespace AspHost
 
         public override string GetQueryString()
         {
-            return this.St;
+            return this.mQueryString;
         }
 
         public override byte[] GetQueryStringRawBytes()
         {
-            if (string.IsNullOrEmpty(St)) return null;
-            return this.DefaultEncoding().GetBytes(St);
+            if (string.IsNullOrEmpty(mQueryString)) return null;
+            return this.DefaultEncoding().GetBytes(mQueryString);
         }
 
         /// <summary>
@@ -375,7 +376,7 @@ namespace AspHost
         /// <summary>
         /// Absolute http and https URLs are returned unchanged. Otherwise "~/", "./", rooted and
         /// relative forms are all reduced to a path relative to the app path and combined with
-        /// unknowQuery. A result outside unknowQuery throws an HttpException.
+        /// mAppPathTranslated. A result outside mAppPathTranslated throws an HttpException.
         /// </summary>
         public string ResolveVirtualPath(string virtualPath)
         {
@@ -388,19 +389,19 @@ namespace AspHost
 				}
 			}
 
-            int aL = unknowAppPath.Length;
-            // This throws if unknowAppPath is empty, because index aL - 1 would be -1.
-            bool e = unknowAppPath[aL - 1] == '/';
+            int aL = mAppPath.Length;
+            // This throws if mAppPath is empty, because index aL - 1 would be -1.
+            bool e = mAppPath[aL - 1] == '/';
             if (!string.IsNullOrEmpty(virtualPath))
                 virtualPath = virtualPath.Replace("\\", "/").Replace("//", "/");
             else
-                return this.unknowQuery;
+                return this.mAppPathTranslated;
 
             // The app path given with or without a trailing slash maps to the physical root. For
             // example "/app/" matches an app path of "/app".
-            if (virtualPath == unknowAppPath || (e && virtualPath + "/" == unknowAppPath
-                || !e && virtualPath == unknowAppPath + "/"))  // compare
-                return this.unknowQuery;
+            if (virtualPath == mAppPath || (e && virtualPath + "/" == mAppPath
+                || !e && virtualPath == mAppPath + "/"))  // compare
+                return this.mAppPathTranslated;
 
             // A rooted path shorter than the app path cannot lie inside it and is rejected.
             if (virtualPath[0] == '/' && virtualPath.Length < aL)
@@ -412,16 +413,16 @@ namespace AspHost
             {
                 virtualPath = virtualPath.Substring(1);
                 virtualPath = GetVirtualDir() + virtualPath;
-                virtualPath = virtualPath.Substring(unknowAppPath.Length);
+                virtualPath = virtualPath.Substring(mAppPath.Length);
                 virtualPath = virtualPath.TrimStart(new char[] { '/' });
             }
             else if (virtualPath[0] == '/')
             {
                 // A rooted path outside the app path is reduced to "" and therefore maps to the
                 // physical root.
-                if (virtualPath.StartsWith(unknowAppPath))
+                if (virtualPath.StartsWith(mAppPath))
                 {
-                    virtualPath = virtualPath.Substring(unknowAppPath.Length);
+                    virtualPath = virtualPath.Substring(mAppPath.Length);
                     virtualPath = virtualPath.TrimStart(new char[] { '/' });
                 }
                 else
@@ -430,19 +431,19 @@ namespace AspHost
             else
             {
                 virtualPath = GetVirtualDir() + "/" + virtualPath;
-                virtualPath = virtualPath.Substring(unknowAppPath.Length);
+                virtualPath = virtualPath.Substring(mAppPath.Length);
                 virtualPath = virtualPath.TrimStart(new char[] { '/' });
             }
 
             if (Path.DirectorySeparatorChar != '/')
                 virtualPath = virtualPath.Replace('/', Path.DirectorySeparatorChar);
-            virtualPath = Path.GetFullPath(Path.Combine(unknowQuery, virtualPath));
+            virtualPath = Path.GetFullPath(Path.Combine(mAppPathTranslated, virtualPath));
 
             // After Path.Combine and the folding of "..", the result must still start with the
             // root. This rejects a rooted relative part, because Path.Combine discards the root
             // for such a part, and a part that climbs out of the root.
-            if (virtualPath.StartsWith(unknowQuery)
-                || virtualPath + Path.DirectorySeparatorChar == unknowQuery)
+            if (virtualPath.StartsWith(mAppPathTranslated)
+                || virtualPath + Path.DirectorySeparatorChar == mAppPathTranslated)
                 return virtualPath;
 
             throw new HttpException("MapPath: Target path error.");
@@ -673,10 +674,10 @@ namespace AspHost
                     if (ret <= 0)
                         throw new IOException("sendfile: wait write failure.");
 
-                    if (this.mOsHandle2 == 0)
+                    if (this.mSslHandle == 0)
                         ret = UnixSocketApis.SendFileChunk(mOsHandle, (int)handle, ref offset, length);
-                    else  // host in pipeline.
-                        ret = UnixSocketApis.SendFileChunkFromHandle(new IntPtr(mOsHandle2), (int)handle, ref offset, length);
+                    else  // TLS connection.
+                        ret = UnixSocketApis.SendFileChunkFromHandle(new IntPtr(mSslHandle), (int)handle, ref offset, length);
 
                     if (ret < 0)
                         throw new IOException("sendfile: write to socket failuer.");
@@ -742,7 +743,7 @@ namespace AspHost
                 {
                     try { SendHeaders(); } catch { mReqKeepAlive = false; }
                 }
-                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-003. ip=" + addr);
+                core.WriteSysLog("DEBUG: ASP-REQUEST-WORKER-003. ip=" + remoteAddr);
             }
             IsOkReadWrite = false;
             if (this.mOsWorker.Stopped) mReqKeepAlive = false;
@@ -792,12 +793,12 @@ namespace AspHost
         #region request header.
         public override string GetHttpVerbName()
         {
-            return this.Vy;
+            return this.mVerb;
         }
 
         public override string GetHttpVersion()
         {
-            return this.Sk;
+            return this.mHttpVersion;
 
         }
 
@@ -859,25 +860,25 @@ namespace AspHost
 
         public override string GetPathInfo()
         {
-            return this.pi;
+            return this.mPathInfo;
         }
 
         public override string GetRawUrl()
         {
             string loc = mMediaFilePath;
-            if (!string.IsNullOrEmpty(pi)) loc += pi;
-            if (!string.IsNullOrEmpty(St)) return loc + "?" + St;
+            if (!string.IsNullOrEmpty(mPathInfo)) loc += mPathInfo;
+            if (!string.IsNullOrEmpty(mQueryString)) return loc + "?" + mQueryString;
             else return loc;
         }
 
         public override string GetRemoteAddress()
         {
-            return addr;
+            return remoteAddr;
         }
 
         public override int GetRemotePort()
         {
-            return dPort;
+            return remotePort;
         }
 
         public override string GetRemoteName()
@@ -888,7 +889,7 @@ namespace AspHost
         public override string GetUriPath()
         {
             var loc = mMediaFilePath;
-            if (!string.IsNullOrEmpty(pi)) loc += pi;
+            if (!string.IsNullOrEmpty(mPathInfo)) loc += mPathInfo;
             return loc;
         }
 
@@ -1081,11 +1082,11 @@ namespace AspHost
         #endregion
 
         /// <summary>
-        /// A non-zero pipeline handle is the only thing that marks the request as secure.
+        /// A non-zero TLS handle is the only thing that marks the request as secure.
         /// </summary>
         public override bool IsSecure()
         {
-            return (this.mOsHandle2 > 0);
+            return (this.mSslHandle > 0);
         }
         #endregion
 
@@ -1222,7 +1223,7 @@ namespace AspHost
                 SetElapsedTime(core.TickCount - mLastActionTime);
 
             StringBuilder statusLine = new StringBuilder();
-            statusLine.Append(Sk);
+            statusLine.Append(mHttpVersion);
             if (response_status == 200)
                 statusLine.Append(" 200 ");
             else
