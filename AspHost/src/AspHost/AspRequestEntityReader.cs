@@ -11,7 +11,7 @@ namespace AspHost
     {
         private const int MaxReadSize = 65536;
         private readonly int socketHandle;
-        private readonly long socketPointer;
+        private readonly long sslHandle;
         private byte[] buffer;
         private int bufferOffset;
         private int bufferedCount;
@@ -26,10 +26,10 @@ namespace AspHost
         private bool endReached;
         private bool faulted;
 
-        public AspRequestEntityReader(int socket, long pSocketInternal, byte[] initialEntity, int expectedLen)
+        public AspRequestEntityReader(int socket, long sslHandle, byte[] initialEntity, int expectedLen)
         {
             socketHandle = socket;
-            socketPointer = pSocketInternal;
+            this.sslHandle = sslHandle;
             buffer = initialEntity == null ? new byte[0] : initialEntity;
             bufferOffset = 0;
             bufferedCount = initialEntity == null ? 0 : initialEntity.Length;
@@ -85,11 +85,11 @@ namespace AspHost
         {
             if (bufferedCount < 1 || buffer == null || buffer.Length < 1)
                 return null;
-            byte[] tbz = buffer;
+            byte[] taken = buffer;
             buffer = null;
             bufferedCount = 0;
             bufferOffset = 0;
-            return tbz;
+            return taken;
         }
 
         public int Read(byte[] target, int offset, int count)
@@ -177,9 +177,9 @@ namespace AspHost
             if (size < 1)
                 return -1;
 
-            // With no native pointer, a wait of up to 15 seconds for readability comes before the
+            // With no TLS handle, a wait of up to 15 seconds for readability comes before the
             // first receive.
-            if (socketPointer == 0 && UnixSocketApis.WaitReadable(socketHandle, 15000) != 1)
+            if (sslHandle == 0 && UnixSocketApis.WaitReadable(socketHandle, 15000) != 1)
             {
                 SetFaulted(true);
                 return -1;
@@ -189,16 +189,16 @@ namespace AspHost
             do
             {
                 int rec = 0;
-                if (socketPointer == 0)
+                if (sslHandle == 0)
                 {
                     rec = UnixSocketApis.ReceiveBytes(socketHandle, target, offset, size, ref error);
                 }
                 else
-                    rec = UnixSocketApis.ReceiveBytesHandle(new IntPtr(socketPointer), target, offset, size);
+                    rec = UnixSocketApis.ReceiveBytesHandle(new IntPtr(sslHandle), target, offset, size);
 
                 // A zero-byte result on the plain socket means the peer closed, so it counts as
                 // failure.
-                if (rec < 0 || socketPointer == 0 && rec == 0)
+                if (rec < 0 || sslHandle == 0 && rec == 0)
                 {
                     SetFaulted(true);
                     return -1;

@@ -79,8 +79,8 @@ namespace AspHost {
 			return Marshal.GetFunctionPointerForDelegate(processCallback);
 		}
 
-		public void ProcessAspxRequest(long timeAddress) {
-			host.DispatchNativeRequest(timeAddress);
+		public void ProcessAspxRequest(long block) {
+			host.DispatchNativeRequest(block);
 		}
 
 		/// <summary>

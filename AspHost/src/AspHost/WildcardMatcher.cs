@@ -13,7 +13,7 @@ namespace AspHost
         internal static readonly char[] PathSeparators = new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
         private PatternNode filters;
         private bool ignoreCase;
-        private bool matchAll;
+        private bool hasWildcards;
         private string pattern;
         private enum PatternKind
         {
@@ -55,7 +55,7 @@ namespace AspHost
         {
             // When there are no wildcards, the pattern must equal either the whole value or its
             // last segment after '/'. For example, "a.ashx" matches "/app/a.ashx".
-            if (!this.matchAll)
+            if (!this.hasWildcards)
             {
                 if (string.Compare(this.pattern, value, icase) == 0)
                 {
@@ -84,7 +84,7 @@ namespace AspHost
         {
             get
             {
-                return this.matchAll;
+                return this.hasWildcards;
             }
         }
 
@@ -99,7 +99,7 @@ namespace AspHost
             if (pat == "*")
             {
                 this.filters = new PatternNode(PatternKind.MatchAll);
-                this.matchAll = true;
+                this.hasWildcards = true;
                 return;
             }
             this.filters = null;
@@ -113,13 +113,13 @@ namespace AspHost
                 {
                     node = new PatternNode(PatternKind.AnyRun);
                     i++;
-                    this.matchAll = true;
+                    this.hasWildcards = true;
                 }
                 else if (c == '?')
                 {
                     node = new PatternNode(PatternKind.AnyChar);
                     i++;
-                    this.matchAll = true;
+                    this.hasWildcards = true;
                 }
                 else
                 {
