@@ -1112,7 +1112,7 @@ namespace AspHost
             {
                 string opSystemDescription = Platform.OsDescription();
 
-                SERVER_VERSION = string.Format("{0}/{1}", new object[] { "Quarino", "5.8.2.16" });
+                SERVER_VERSION = string.Format("{0}/{1}", new object[] { ServerConstants.ServerName, ServerConstants.Version });
 
                 SERVER_STRING = string.Format("\r\nServer: {0} {1}\r\n", new object[] { SERVER_VERSION, opSystemDescription });
             }

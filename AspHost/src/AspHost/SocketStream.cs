@@ -96,7 +96,7 @@ namespace AspHost
 			set
 			{
 				ThrowIfUnusable();
-				UnixSocketApis.SetReceiveTimeout(this.socketHandle, (long)value);
+				UnixSocketApis.SetReceiveTimeout(this.socketHandle, value);
 			}
 		}
 
@@ -112,7 +112,7 @@ namespace AspHost
 			set
 			{
 				ThrowIfUnusable();
-				UnixSocketApis.SetSendTimeout(this.socketHandle, (long)value);
+				UnixSocketApis.SetSendTimeout(this.socketHandle, value);
 			}
 		}
 
@@ -592,11 +592,10 @@ namespace AspHost
 
 			fixed ( byte* pb = bytes )
 			{
-				byte* start;
-				start = pb + offset;
+				byte* start = pb + offset;
 				// The first write is tried directly, and only what remains goes to the polling
 				// service.
-				long w = this.secureHandle == IntPtr.Zero ? (long)Syscall.write(this.socketHandle, (void*)start, (ulong)count) : UnixSocketApis.SendPointerHandle(this.secureHandle, start, 0, count); // ssl write with zero-copying.
+				long w = this.secureHandle == IntPtr.Zero ? Syscall.write(this.socketHandle, start, (ulong)count) : UnixSocketApis.SendPointerHandle(this.secureHandle, start, 0, count); // ssl write with zero-copying.
 				if (w > 0)
 				{
 					offset += (int)w;
@@ -657,15 +656,14 @@ namespace AspHost
 		/// </summary>
 		public override void EndWrite(IAsyncResult asyncResult)
 		{
-			IAsyncResult result = asyncResult;
 			// A failure is kept on the operation, for a write and for a vector write alike, and
 			// thrown here once the write has ended.
-			if (!result.IsCompleted)
+			if (!asyncResult.IsCompleted)
 			{
-				result.AsyncWaitHandle.WaitOne();
+				asyncResult.AsyncWaitHandle.WaitOne();
 			}
-			AsyncReadOperation op = result as AsyncReadOperation;
-			AsyncOperation vop = result as AsyncOperation;
+			AsyncReadOperation op = asyncResult as AsyncReadOperation;
+			AsyncOperation vop = asyncResult as AsyncOperation;
 			if ((op != null && op.IsFailed()) || (vop != null && vop.IsFailed()))
 			{
 				throw new SocketException(10054);

@@ -36,7 +36,7 @@ namespace App.IoPolling
                         // Each whole UTF-16 code unit is XORed in, not its bytes, so non-ASCII
                         // text hashes differently from byte-wise FNV-1a. The multiply wraps modulo
                         // 2^32 under unchecked.
-                        hash = (((char)value[i]) ^ hash) * 16777619u;
+                        hash = (value[i] ^ hash) * 16777619u;
                     }
                 }
             }

@@ -61,8 +61,7 @@ namespace App.IoPolling
 					continue;
 				}
 
-				Int32 ret;
-				ret = Syscall.poll(m_pfds, (UInt32)s, 50);
+				Int32 ret = Syscall.poll(m_pfds, s, 50);
 				// Once per second, a pass runs even with no events so idle entries can be checked
 				// for expiry.
 				Boolean needclear = (PollingService.NowMs() - lastupdate) >= 1000;
@@ -94,7 +93,7 @@ namespace App.IoPolling
 							RemoveFromPollFd(i);
 							// A descriptor with no pending entry is shut down in both directions
 							// and closed here.
-							UnixSocketApis.Shutdown(id, 2);
+							UnixSocketApis.Shutdown(id, UnixSocketApis.ShutdownBoth);
 							UnixSocketApis.Close(id);
 							continue;
 						}
@@ -104,23 +103,21 @@ namespace App.IoPolling
 						if (lastupdate <= qe0.Deadline) continue; // 还没超时
 
 						RemoveFromPollFd(i);
-						PendingEntry qe;
-						qe = query(id);
+						PendingEntry qe = query(id);
 						qe.Outcome = LifecycleStage.Closed;
 						ThreadPool.UnsafeQueueUserWorkItem(callback, qe);
 						continue;
 					}
 
 					if (pfd.revents == 0) continue;
-					PendingEntry qe1;
-					qe1 = query(id);
+					PendingEntry qe1 = query(id);
 					// Every triggered descriptor leaves the poll set; a caller must register again
 					// to keep waiting.
 					RemoveFromPollFd(i); // 不论有没有事件代理，只要有事件触发，就将其移除
 
 					if (qe1 == null)
 					{
-						UnixSocketApis.Shutdown(id, 2);
+						UnixSocketApis.Shutdown(id, UnixSocketApis.ShutdownBoth);
 						UnixSocketApis.Close(id);
 						continue;
 					}

@@ -253,7 +253,7 @@ namespace App.IoPolling
 
 			fixed (byte* numPtr = &LinuxByteArr[0])
 			{
-				*((short*)numPtr) = (short)1;
+				*((short*)numPtr) = (short)AddressFamilyUnix;
 			}
 
 			System.Buffer.BlockCopy(PathBytes, 0, LinuxByteArr, 2, PathBytes.Length);
@@ -401,7 +401,7 @@ namespace App.IoPolling
 				byte[] address = parsed.GetAddressBytes();
 				fixed (byte* numPtr2 = address)
 				{
-					*((short*)numPtr) = 2;
+					*((short*)numPtr) = (short)AddressFamilyInet;
 					*((ushort*)(numPtr + 2)) = ToNetworkOrder16(port);
 					*((int*)(numPtr + 4)) = *((int*)numPtr2);
 				}
@@ -593,8 +593,7 @@ namespace App.IoPolling
 			int rtnValue = GetSockOpt(fd, SocketLevel, SendTimeoutOption, &t, &size);
 
 			// Example: tv_sec 2 and tv_usec 500000 read back as 2500 ms.
-			long tmp = (t.tv_usec / 1000) + (t.tv_sec * 1000);
-			timeoutMs = tmp;
+			timeoutMs = (t.tv_usec / 1000) + (t.tv_sec * 1000);
 
 			return rtnValue;
 		}
@@ -602,20 +601,19 @@ namespace App.IoPolling
 		public static unsafe int SetReceiveTimeout(int fd, long timeoutMs)
 		{
 			Mono.Unix.Native.Timeval t = new Mono.Unix.Native.Timeval();
-			long ms = 0;
+			long ms = timeoutMs;
 			long sec = 0;
 			long usec = 0;
-			long t1 = timeoutMs;
 
-			if (t1 >= 1000)
+			if (ms >= 1000)
 			{
-				ms = t1 / 1000;
-				t1 = t1 - (ms * 1000);
+				sec = ms / 1000;
+				ms = ms - (sec * 1000);
 			}
 
-			usec = t1 * 1000; // one thousand
+			usec = ms * 1000; // one thousand
 
-			t.tv_sec = ms;
+			t.tv_sec = sec;
 			t.tv_usec = usec;
 
 			return SetSockOpt(fd, SocketLevel, ReceiveTimeoutOption, &t, Marshal.SizeOf(t));
@@ -630,8 +628,7 @@ namespace App.IoPolling
 			int size = Marshal.SizeOf(t);
 			int rtnValue = GetSockOpt(fd, SocketLevel, ReceiveTimeoutOption, &t, &size);
 
-			long tmp = (t.tv_usec / 1000) + (t.tv_sec * 1000);
-			timeoutMs = tmp;
+			timeoutMs = (t.tv_usec / 1000) + (t.tv_sec * 1000);
 
 			return rtnValue;
 		}
@@ -989,21 +986,21 @@ namespace App.IoPolling
 			int index = 0;
 			if (firstCount > 0)
 			{
-				buffer[index].Base = (void*)(first + firstPos);
+				buffer[index].Base = first + firstPos;
 				buffer[index].Length = (UIntPtr)((ulong)firstCount);
 				++index;
 			}
 
 			if (secondCount > 0)
 			{
-				buffer[index].Base = (void*)(second + secondPos);
+				buffer[index].Base = second + secondPos;
 				buffer[index].Length = (UIntPtr)((ulong)secondCount);
 			}
 
 			int byteCount = 0;
 			fixed (IoVector* ptr = buffer)
 			{
-				byteCount = WriteV(fd, (void*)ptr, n);
+				byteCount = WriteV(fd, ptr, n);
 			}
 
 			// Zero bytes written is reported as 0, the same value as the transient errors below,
@@ -1179,10 +1176,9 @@ namespace App.IoPolling
 				if (rtnValue >= 0)
 					return rtnValue;
 
-				// 4 and 11 are the Linux EINTR and EAGAIN values. At most 8 attempts are made,
-				// each yielding the thread between tries.
+				// At most 8 attempts are made, each yielding the thread between tries.
 				int errno = Marshal.GetLastWin32Error();
-				if ((errno != 4 && errno != 11) || attempts >= 8) // EINTR, EAGAIN
+				if ((errno != (int)Mono.Unix.Native.Errno.EINTR && errno != (int)Mono.Unix.Native.Errno.EAGAIN) || attempts >= 8)
 					break;
 
 				System.Threading.Thread.Sleep(0);
@@ -1215,7 +1211,7 @@ namespace App.IoPolling
 					return rtnValue;
 
 				int errno = Marshal.GetLastWin32Error();
-				if ((errno != 4 && errno != 11) || attempts >= 8) // EINTR, EAGAIN
+				if ((errno != (int)Mono.Unix.Native.Errno.EINTR && errno != (int)Mono.Unix.Native.Errno.EAGAIN) || attempts >= 8)
 					break;
 
 				System.Threading.Thread.Sleep(0);
@@ -1420,7 +1416,7 @@ namespace App.IoPolling
 			internal InetSockAddr(uint address, ushort port)
 			{
 				padding = 0;
-				family = (short)2;
+				family = (short)AddressFamilyInet;
 				this.address = UnixSocketApis.ToNetworkOrder32(address);
 				this.port = UnixSocketApis.ToNetworkOrder16(port);
 			}
