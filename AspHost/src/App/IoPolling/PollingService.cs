@@ -4,14 +4,14 @@ namespace App.IoPolling
 {
     public static class PollingService
     {
-        private static PollerBase _epoller;
+        private static PollerBase _poller;
 
         public static void ShutdownPoller()
         {
-            if (_epoller != null)
+            if (_poller != null)
             {
-                _epoller.Shutdown();
-                _epoller = null;
+                _poller.Shutdown();
+                _poller = null;
             }
         }
 
@@ -21,24 +21,24 @@ namespace App.IoPolling
         /// </summary>
         static PollingService()
         {
-            if (_epoller != null)
+            if (_poller != null)
                 return;
             if (Platform.IsUnix())
             {
                 if (UnixSocketApis.SockStream == 1)
-                    _epoller = new EpollPoller();
+                    _poller = new EpollPoller();
                 else
-                    _epoller = new PollPoller();
+                    _poller = new PollPoller();
             }
             else
             {
                 try
                 {
-                    _epoller = new KqueuePoller();
+                    _poller = new KqueuePoller();
                 }
                 catch
                 {
-                    _epoller = new PollPoller();
+                    _poller = new PollPoller();
                 }
             }
         }
@@ -59,7 +59,7 @@ namespace App.IoPolling
         {
             // Returns false after ShutdownPoller. The poller isn't created again, so registration
             // can't resume.
-            return _epoller != null && _epoller.TryRegister(fd, LifecycleStage.Open, cb, arg, timeoutMs);
+            return _poller != null && _poller.TryRegister(fd, LifecycleStage.Open, cb, arg, timeoutMs);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace App.IoPolling
         /// <param name="timeoutMs">超时时间（毫秒)最小设置为3000 (3秒)</param>
         public static bool RegisterWrite(int fd, LifecycleChangedHandler cb, object arg = null, int timeoutMs = 30000)
         {
-            return _epoller != null && _epoller.TryRegister(fd, LifecycleStage.Opening, cb, arg, timeoutMs);
+            return _poller != null && _poller.TryRegister(fd, LifecycleStage.Opening, cb, arg, timeoutMs);
         }
     }
 }
