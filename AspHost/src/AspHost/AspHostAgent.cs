@@ -603,8 +603,8 @@ namespace AspHost
         /// </summary>
         private Encoding LoadEncodingFromConfig()
         {
-            var globazId = WebConfigurationManager.GetSection("system.web/globalization") as GlobalizationSection;
-            return globazId != null ? globazId.ResponseEncoding : Encoding.UTF8;
+            var globalization = WebConfigurationManager.GetSection("system.web/globalization") as GlobalizationSection;
+            return globalization != null ? globalization.ResponseEncoding : Encoding.UTF8;
         }
 
         #endregion
@@ -929,7 +929,7 @@ namespace AspHost
         }
         private static bool IsItHandlerUrl(HttpHandlerAction item, string absolutePath)
         {
-            const StringComparison sm_idx = StringComparison.OrdinalIgnoreCase;
+            const StringComparison comparison = StringComparison.OrdinalIgnoreCase;
             bool flag = false;
             string[] paths = item.Path.Split(',');
             // absolutePath is cut to its last segment, such as "/x.aspx", for extension checks.
@@ -968,14 +968,14 @@ namespace AspHost
                 {
                     // The lengths must be equal, so the ends-with test amounts to a whole-path
                     // compare that ignores case.
-                    flag = uriFastPattern.Length == str.Length && str.EndsWith(uriFastPattern, sm_idx);
+                    flag = uriFastPattern.Length == str.Length && str.EndsWith(uriFastPattern, comparison);
                     if (flag)
                         return true;
                     continue;
                 } 
                 if (exPath != null)
                 {
-                    flag = absolutePath.EndsWith(exPath, sm_idx);
+                    flag = absolutePath.EndsWith(exPath, comparison);
                     if (flag)
                         return true;
                     continue;

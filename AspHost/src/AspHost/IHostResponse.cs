@@ -7,7 +7,7 @@ namespace AspHost
     {
         string PhysicalPath { get; }
         /// <summary>
-        /// Write-only; the name can be set but not read back through this interface.
+        /// Sets the name that SiteName returns.
         /// </summary>
         void SetSiteName(string value);
         string VirtualPath { get; }
